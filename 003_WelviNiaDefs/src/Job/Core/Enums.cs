@@ -1,0 +1,80 @@
+namespace WelviNia.Defs.Job.Core
+{
+    public class Enums
+    {
+        /// <summary>
+        /// Stored as a byte, so every value must stay within 0 to 255.
+        /// </summary>
+        public enum JobType : byte
+        {
+            Unknown = 0,
+            Backup = 1,
+            Maintenance = 2
+        }
+        /// <summary>
+        /// Numbering differs from JobBackupType (Full is 1 here but 0 there), so convert by name
+        /// rather than by casting the number.
+        /// </summary>
+        public enum SqlBackupType : byte
+        {
+            None = 0,
+            Full = 1,
+            Diff = 2,
+            LogTran = 3,
+            FullCopy = 4,
+            LogTranCopy = 5,
+            Folder = 6,
+        }
+
+        /// <summary>
+        /// Uses -1 for None, so unlike the byte-based enums it cannot be stored in a byte.
+        /// </summary>
+        public enum JobBackupType
+        {
+            None = -1,
+            Full = 0,
+            FullCopy = 1,
+            Diff = 2,
+            LogTran = 3,
+            LogTranCopy = 4,
+        }
+
+        public enum RunMode : byte
+        {
+            Manually = 0,
+            Schedule = 1
+        }
+
+        internal enum DbFileType
+        {
+            Data = 0,
+            Log = 1,
+        }
+
+        public enum SqlServerType
+        {
+            Local = 0,
+            Remote = 1,
+            Azure = 2
+        }
+
+        public enum ArchiveMethod
+        {
+            MZip,
+            M7Zip
+        }
+
+        public enum BackupResult
+        {
+            /// <summary>
+            /// Normal Success
+            /// </summary>
+            Success,
+
+            /// <summary>
+            /// An error occured during backup
+            /// </summary>
+            Failed
+        }
+    }
+}

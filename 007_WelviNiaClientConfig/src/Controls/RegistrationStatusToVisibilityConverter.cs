@@ -1,0 +1,8 @@
+using WelviNia.ClientConfig.Model;
+
+namespace WelviNia.ClientConfig.Controls
+{
+    public class RegistrationStatusToVisibilityConverter : EnumToVisibilityConverter<RegistrationStatus>
+    {
+    }
+}
