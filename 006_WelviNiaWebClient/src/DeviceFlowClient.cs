@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using WelviNia.Messages.Client.Core;
-using WelviNia.Messages.Client.Core.Models;
 
 namespace WelviNia.Web.Client;
 

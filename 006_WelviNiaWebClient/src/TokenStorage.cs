@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using WelviNia.Messages.Client.Core;
-using WelviNia.Messages.Client.Core.Models;
 using WelviNia.Web.Client.Model.Ext;
 
 namespace WelviNia.Web.Client;
