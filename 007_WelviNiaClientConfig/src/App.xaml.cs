@@ -1,4 +1,3 @@
-using WelviNia.Defs.Users;
 using WelviNia.Defs;
 using System.Windows;
 

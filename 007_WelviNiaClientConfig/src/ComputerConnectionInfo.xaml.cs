@@ -13,7 +13,6 @@ using WelviNia.ClientConfig.Model;
 using WelviNia.Defs.AccountContent;
 using WelviNia.Defs.Job;
 using WelviNia.Tools;
-using WelviNia.Provider.Service;
 
 namespace WelviNia.ClientConfig
 {
@@ -162,7 +161,9 @@ namespace WelviNia.ClientConfig
             var selectedItem = (sender as FrameworkElement).DataContext as JobCredentialsShortInfo;
             var dataContext = DataContext as AppDataModel;
 
-            var credentials = CredentialsModel.LoadInstance(dataContext, selectedItem.Id);
+            CredentialsModel credentials;
+            try { credentials = CredentialsModel.LoadInstance(dataContext, selectedItem.Id); }
+            catch (Exception x) { ShowExceptionDialog(x); return; }
             var newCredentialsWindow = new CredentialsWindow
             {
                 Owner = Window.GetWindow(this), 

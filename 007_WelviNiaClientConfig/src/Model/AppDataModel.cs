@@ -2,7 +2,6 @@ using WelviNia.ClientConfig.Controls;
 using WelviNia.Defs;
 using WelviNia.Defs.AccountContent;
 using WelviNia.Defs.Communication;
-using WelviNia.Defs.Entities;
 using WelviNia.Defs.Job;
 using WelviNia.Defs.Model;
 using WelviNia.Provider.Business;
@@ -723,8 +722,8 @@ namespace WelviNia.ClientConfig.Model
         /// <summary>
         /// Runs only after a Yes in the confirmation. While the worker runs, Status is InProgress.
         /// The worker sets Removing only when the unregister call did not throw, and the completed
-        /// handler moves only Removing to Unregistered. After a failure the status stays
-        /// InProgress, and the exception is put in args.Result but never read.
+        /// handler moves only Removing to Unregistered. After a failure the exception put in
+        /// args.Result is shown and the status becomes UpdateError.
         /// </summary>
         private void OnRemoveAgentCommandExecute(object parameter)
         {
@@ -754,6 +753,11 @@ namespace WelviNia.ClientConfig.Model
                 {
                     if (Status == RegistrationStatus.Removing)
                         Status = RegistrationStatus.Unregistered;
+                    else if (args.Result is Exception mError)
+                    {
+                        AddMessage(mError);
+                        Status = RegistrationStatus.UpdateError;
+                    }
                 };
                 Status = RegistrationStatus.InProgress;
                 mWorker.RunWorkerAsync();
