@@ -20,7 +20,7 @@ internal static class Program
 
         AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
-        if (Environment.UserInteractive)
+        if (Environment.UserInteractive && (args.Length > 0 || OperatingSystem.IsWindows()))
         {
             try
             {
