@@ -55,6 +55,16 @@ public class DatabaseInfo
     }
 
     /// <summary>
+    ///		master, model, msdb or tempdb.
+    /// </summary>
+    public bool IsSystem { get; set; }
+
+    public DatabaseInfo(string name, string status, bool isSystem) : this(name, status)
+    {
+        IsSystem = isSystem;
+    }
+
+    /// <summary>
     /// Belirtilen bağlantı bilgilerine göre veritabanı durumunu tek seferlik bağlantı açarak verir.
     /// </summary>
     /// <param name="connectionInfo">Bağlantı bilgileri.</param>

@@ -1,4 +1,4 @@
-using WelviNia.Defs.Job.Core.Enums;
+using static WelviNia.Defs.Job.Core.Enums;
 using WelviNia.Provider.SqlServer;
 using System.Data.Common;
 using System.Data;

@@ -1,4 +1,4 @@
-using WelviNia.Defs.Job.Core.Enums;
+using static WelviNia.Defs.Job.Core.Enums;
 using System;
 
 namespace WelviNia.Defs.Job

@@ -24,6 +24,12 @@ namespace WelviNia.Defs.Job.Core
             FullCopy = 4,
             LogTranCopy = 5,
             Folder = 6,
+            /// <summary>A SQL Server job as a whole; plan "2" refuses it.</summary>
+            MSSQL = 7,
+            FULL = Full,
+            Log = LogTran,
+            /// <summary>Folder archives: no SQL backup is taken.</summary>
+            Skip = Folder,
         }
 
         /// <summary>
@@ -42,7 +48,21 @@ namespace WelviNia.Defs.Job.Core
         public enum RunMode : byte
         {
             Manually = 0,
-            Schedule = 1
+            Schedule = 1,
+            /// <summary>A run started from the server with its BackupId: progress logs are written.</summary>
+            Run = Manually,
+            /// <summary>Runs that come with BackupId 0 take RunJob's Debug branches, which create the backup record.</summary>
+            Debug = Schedule,
+            Scheduler = Schedule,
+            Backup = Schedule
+        }
+
+        /// <summary>Same numbers as Defs.Backup.Severity (Critical is its Error).</summary>
+        public enum BackupLogSeverty
+        {
+            Info = 2,
+            Warning = 3,
+            Critical = 4
         }
 
         internal enum DbFileType

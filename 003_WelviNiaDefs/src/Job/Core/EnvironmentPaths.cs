@@ -21,11 +21,12 @@ namespace WelviNia.Defs.Job.Core
 
         /// <summary>
         /// A path counts as system when it lies under the Windows folder, compared
-        /// case-insensitively after trimming trailing separators; null or empty is never system.
+        /// case-insensitively after trimming trailing separators; null or empty is never system, nor
+        /// is any path where there is no Windows folder.
         /// </summary>
         private static bool EvaluateIsSystem(string path)
         {
-            if (!string.IsNullOrEmpty(path))
+            if (!string.IsNullOrEmpty(path) && !string.IsNullOrEmpty(Environment.GetFolderPath(Environment.SpecialFolder.Windows)))
             {
                 var winRoot = new DirectoryInfo(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
                 var pathInf = new DirectoryInfo(path);
