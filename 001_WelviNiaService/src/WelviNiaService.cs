@@ -13,7 +13,6 @@ using WelviNia.Service.Context;
 using WelviNia.Service.Handling;
 using WelviNia.Service.Ipc;
 using WelviNia.Service.Job;
-using WelviNia.Service.Log;
 using WelviNia.Service.Scheduler;
 using Quartz;
 using WelviNia.Service.Storage;

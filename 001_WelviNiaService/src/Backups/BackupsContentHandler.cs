@@ -2,9 +2,7 @@ using System;
 using System.Globalization;
 using System.Text.Json;
 using WelviNia.Context.Data;
-using WelviNia.Defs.BackupsContent;
 using WelviNia.Web.Client;
-using WelviNia.Web.Client.BackupsContent;
 
 namespace WelviNia.Service.Backups;
 

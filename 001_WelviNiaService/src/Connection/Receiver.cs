@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Text.Json;
-using WelviNia.Defs.Connection;
 using WelviNia.Messages.Client.Core;
 using WelviNia.Service.Context;
 using WelviNia.Service.Handling.Messages;

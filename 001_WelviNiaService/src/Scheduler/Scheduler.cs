@@ -4,7 +4,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using WelviNia.Tools;
 using WelviNia.Defs.Job;
-using WelviNia.Defs.Job.Core.Enums;
+using static WelviNia.Defs.Job.Core.Enums;
 using Quartz.Spi;
 using Quartz.Impl;
 using Quartz.Impl.Matchers;
@@ -23,7 +23,6 @@ using WelviNia.Provider.Business;
 using WelviNia.Web.Client;
 using System.Collections;
 using Microsoft.Win32;
-using WelviNia.Messages.Client.Command;
 
 namespace WelviNia.Service.Scheduler
 {

@@ -25,7 +25,7 @@ namespace WelviNia.Service.Storage
         /// Null arguments keep the stored value, so callers can update a subset of fields. IsActive
         /// is a plain bool and always overwrites.
         /// </summary>
-        public static ComputerInfo SaveSettings(string AccountName, string AccessToken, long ClientId, string ClientKey, string ClientName, string ClientVersion, bool IsActive, string WorkingDir, string? Language = null)
+        public static ComputerInfo SaveSettings(string AccountName, string AccessToken, long ClientId, string ClientKey, string ClientName, string ClientVersion, bool isActive, string workingDir = null, string? Language = null)
         {
             // Migration must run before the load below, otherwise values still in config.txt would
             // be missed and then overwritten on the next save.
@@ -39,9 +39,9 @@ namespace WelviNia.Service.Storage
             td.AccessToken = AccessToken ?? td.AccessToken;
             // ClientName is stored as MachineId; ToComputerInfo maps it back the other way.
             td.MachineId = ClientName ?? td.MachineId;
-            td.WorkingDir = WorkingDir ?? td.WorkingDir;
+            td.WorkingDir = workingDir ?? td.WorkingDir;
             td.Language = Language ?? td.Language;
-            td.IsActive = IsActive;
+            td.IsActive = isActive;
             td.AccountName = AccountName ?? td.AccountName;
 
             TokenStorage.Save(td);

@@ -2,7 +2,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using WelviNia.Messages.Client.Core;
 using WelviNia.Web.Client;
-using WelviNia.Web.Client.Dtos;
 
 namespace WelviNia.Service.Trace;
 
