@@ -84,11 +84,11 @@ IResult AgentInfo(HttpContext c, string? key)
 {
 	lock (S) return Caller(c, key) is { } k && S.Agents.TryGetValue(k, out var a) ? Results.Json(a.Info(Bearer(c))) : Results.NotFound();
 }
-IResult Change(HttpContext c, Action<Agent> f)
+IResult Change(HttpContext c, Action<Agent> f, string? key = null)
 {
 	lock (S)
 	{
-		if (Caller(c) is not { } k || !S.Agents.TryGetValue(k, out var a)) return Results.Unauthorized();
+		if (Caller(c, key) is not { } k || !S.Agents.TryGetValue(k, out var a)) return Results.Unauthorized();
 		f(a);
 		return Results.Ok();
 	}
@@ -127,7 +127,7 @@ app.MapPost("/api/messages/send-batch", (B b, HttpContext c) =>
 		if (b.Messages.ValueKind == JsonValueKind.Array)
 			foreach (var m in b.Messages.EnumerateArray()) S.AddResult(Caller(c, b.ClientKey), m);
 });
-app.MapPut("/api/messages/agent/status", (B b, HttpContext c) => Change(c, a => a.Online = b.Connected == true));
+app.MapPut("/api/messages/agent/status", (B b, HttpContext c) => Change(c, a => a.Online = b.Connected == true, b.ClientKey));
 
 // ─── Backups ────────────────────────────────────────────────────
 app.MapGet("/api/backups/license", () => Results.Json(new { message = "No licence is granted by this stand-in." }, statusCode: 403));
