@@ -145,7 +145,7 @@ namespace WelviNia.Context.Data
 
         protected bool RecreateDbOnCloseConnection { get; set; }
 
-        public TransactionHandler UseTransaction(DbConnection connection, bool isReadOnly, TransactionHandler? currentTransaction = null)
+        public TransactionHandler UseTransaction(DbConnection connection, bool isReadOnly = true, TransactionHandler? currentTransaction = null)
         {
             TransactionHandler transaction;
 
