@@ -23,7 +23,7 @@ namespace WelviNia.Provider.Business
         public static string CancelCommandCaption => "Cancel";
         public static string CancelCommandText => "Cancel";
         public static string ComputerEmptyError => "The computer name is empty.";
-        public static string ComputerNameInfoMessage => "This computer is shown under this name in " + ServiceName + ".";
+        public static string ComputerNameInfoMessage => "<TextBlock xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" TextWrapping=\"Wrap\">This computer is shown under this name in " + ServiceName + ".</TextBlock>";
         public static string Connected => "Connected";
         public static string DashboardHintText => "Jobs and destinations are set up on the dashboard.";
         public static string DisconnectCommandText => "Disconnect";

@@ -34,10 +34,10 @@ namespace WelviNia.Tools.Encryption
         }
 
         /// <summary>
-        /// Null and empty text are returned as they are. A text that does not decrypt throws when
-        /// throwOnError is set and is otherwise returned unchanged.
+        /// Null and empty text are returned as they are. With mayBePlain (the config app passes the
+        /// password as typed) a text that does not decrypt is returned unchanged; otherwise it throws.
         /// </summary>
-        public static string DecryptString(this string cipherText, bool throwOnError)
+        public static string DecryptString(this string cipherText, bool mayBePlain)
         {
             if (string.IsNullOrEmpty(cipherText)) return cipherText;
             try
@@ -47,7 +47,7 @@ namespace WelviNia.Tools.Encryption
                 aes.Key = Key;
                 return Encoding.UTF8.GetString(aes.DecryptCbc(data.AsSpan(16), data.AsSpan(0, 16)));
             }
-            catch when (!throwOnError)
+            catch when (mayBePlain)
             {
                 return cipherText;
             }
