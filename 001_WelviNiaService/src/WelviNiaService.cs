@@ -79,6 +79,7 @@ namespace WelviNia.Service
                 string msgs = "";
                 foreach (Exception e in t.Exception.InnerExceptions)
                     msgs += e.Message.ToString();
+                Exceptions.WriteErrorToEventLog("StartService: " + msgs);
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
@@ -284,6 +285,7 @@ namespace WelviNia.Service
             new QuickListener(ServiceContext);
             new ConnectionEmitter(serviceContext);
             new ConnectionCollector(serviceContext);
+            IsStarted = true;
         }
 
         /// <summary>

@@ -1,0 +1,46 @@
+using System.ServiceProcess;
+using WelviNia.Defs.AccountContent;
+using WelviNia.Defs.Communication;
+using WelviNia.Provider.Business;
+using WelviNia.Service;
+
+namespace WelviNia.Tests.Fixtures;
+
+/// <summary>
+/// The service running in this process the way Main runs it: ServiceBase.Run(new WelviNiaService()) on its own
+/// thread (the ServiceBase stand-in calls OnStart), pointed at <see cref="ApiStandIn.Shared"/>. The constructor
+/// returns once the service is started and its pipe answers; Dispose stops it (OnStop) and ends Run.
+/// Tests that use it join [Collection("SettingsFolder")]; without that it uses a temporary settings folder.
+/// The token file is machine-wide: set it up (TokenStorage.Save/Delete) before creating the host.
+/// </summary>
+internal sealed class ServiceHost : IDisposable
+{
+	private readonly Thread _thread;
+
+	public WelviNiaService Service { get; } = new();
+	public ApiStandIn Api { get; } = ApiStandIn.Shared;
+
+	public ServiceHost()
+	{
+		if (Environment.GetEnvironmentVariable(EnvironmentInfoBase.SettingsPathVariable) == null)
+			Environment.SetEnvironmentVariable(EnvironmentInfoBase.SettingsPathVariable,
+				Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvinia-tests-" + Guid.NewGuid().ToString("N"))).FullName);
+		_thread = new Thread(() => ServiceBase.Run(Service)) { IsBackground = true, Name = "ServiceHost" };
+		_thread.Start();
+		var deadline = DateTime.UtcNow.AddSeconds(30);
+		while (!Service.IsStarted)
+		{
+			if (DateTime.UtcNow > deadline) throw new TimeoutException("The service did not start.");
+			Thread.Sleep(50);
+		}
+		using var pipe = new PipeClient(retryCount: 20, retryDelayMs: 100);
+		pipe.CallAsync<ComputerInfo>("GetComputerIdentificator").GetAwaiter().GetResult();
+	}
+
+	/// <summary>Stops the service as the control manager does (OnStop) and waits for Run to end.</summary>
+	public void Dispose()
+	{
+		Service.Stop();
+		_thread.Join(TimeSpan.FromSeconds(30));
+	}
+}
