@@ -270,6 +270,7 @@ app.MapDelete("api/job/credentials/{clientKey}/{credentialsId:long}", (string cl
 {
 	lock (S) return Results.Json(new { deleted = S.Credentials.Remove($"{clientKey}/{credentialsId}") });
 });
+app.MapPost("api/job/dest/sync", (B b, HttpContext c) => { lock (S) S.Destinations.Add(new Entry(Caller(c, b.ClientKey), b.Items.Clone(), DateTime.UtcNow)); return Results.Json(new { }); });
 app.MapDelete("api/job/dest/agent/{clientKey}/{jobDestinationId:long}", (string clientKey, long jobDestinationId) =>
 {
 	lock (S) S.DeletedDestinations.Add(new Entry(clientKey, new { jobDestinationId }, DateTime.UtcNow));
@@ -325,6 +326,7 @@ app.MapGet("/portal/agents/{clientKey}", (string clientKey) =>
 			logs = S.Logs.Where(x => x.ClientKey == clientKey).ToList(),
 			objects = S.Objects.Where(x => x.ClientKey == clientKey).ToList(),
 			credentials = S.Credentials.Where(x => x.Key.StartsWith(clientKey + "/")).Select(x => x.Value).ToList(),
+			destinations = S.Destinations.Where(x => x.ClientKey == clientKey).ToList(),
 			deletedDestinations = S.DeletedDestinations.Where(x => x.ClientKey == clientKey).ToList(),
 			nextRuns = S.NextRuns.Where(x => x.Key.StartsWith(clientKey + "/")).ToDictionary(x => x.Key[(clientKey.Length + 1)..], x => x.Value),
 			reminders = S.Reminders.Where(x => x.ClientKey == clientKey).ToList(),
@@ -379,7 +381,7 @@ class State
 	public Dictionary<string, JsonElement> Credentials = new();
 	public Dictionary<string, string?> NextRuns = new();
 	public Dictionary<string, Store> Storage = new();
-	public List<Entry> Reminders = new(), DeletedDestinations = new(), ComputerLogs = new();
+	public List<Entry> Reminders = new(), DeletedDestinations = new(), ComputerLogs = new(), Destinations = new();
 
 	public Agent NewAgent(string? name)
 	{
@@ -453,5 +455,5 @@ class B
 	public int ProgressPercentage, MessageType, BackupType, Limit;
 	public long JobId;
 	public DateTime LeftDate, RightDate;
-	public JsonElement Message, Messages, Info, Data, Account;
+	public JsonElement Message, Messages, Info, Data, Account, Items;
 }
