@@ -211,7 +211,7 @@ namespace WelviNia.Context.Data
         {
             string query = "dol";
 
-            using (var connection = SQLiteFactory.Instance.CreateConnection())
+            using (var connection = CreateDbConnection())
             {
                 connection.ConnectionString = CreateConnectionString();
 
