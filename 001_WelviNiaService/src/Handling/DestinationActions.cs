@@ -12,9 +12,27 @@ namespace WelviNia.Service.Handling
 	using WelviNia.Service.Job;
 	using Newtonsoft.Json;
 	using FluentFTP;
+	using System.Collections.Generic;
+	using WelviNia.Defs.Messasges.Data.Destination;
 
 	internal static class DestinationActions
 	{
+		/// <summary>
+		/// Stores the destination (upsert by name) and syncs it to the API with its local DestinationId.
+		/// </summary>
+		public static object SaveDestination ( IMessage message, ServiceContext context )
+		{
+			var info = new DestinationDatabaseHandler ( ).SaveDestination ( JsonConvert.DeserializeObject<DestinationDataInfo> ( message.Data ) );
+
+			JobContentHandler.SaveJobDestinations ( context, context.ComputerInfo.ClientKey, new List<DestinationDataInfo> { info } );
+
+			return new DataActionResult
+			{
+				MessageType = message.MessageType,
+				IsSuccess = info.DestinationId > 0
+			};
+		}
+
 		public static object DeleteDestination ( IMessage message, ServiceContext context )
 		{
 			dynamic param = JsonConvert.DeserializeObject ( message.Data );

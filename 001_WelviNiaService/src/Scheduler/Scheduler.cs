@@ -291,12 +291,8 @@ namespace WelviNia.Service.Scheduler
             var scheduler = new StdSchedulerFactory().GetScheduler().Result;
             try
             {
-                IEnumerable<TriggerKey> trlist = scheduler.GetTriggerKeys(GroupMatcher<TriggerKey>.AnyGroup()).Result;
-                foreach (TriggerKey trigger in trlist)
-                {
-                    var triggertemp = scheduler.GetTrigger(trigger).Result;
-                    JsonConvert.DeserializeObject(triggertemp.JobKey.Name);
-                }
+                // ClientJobId is this agent's JobId (RunJob's naming); deleting the job drops its triggers.
+                scheduler.DeleteJob(new JobKey(string.Format("JOB={0}", ClientJobId), "SQL_BACKUP")).Wait();
             }
             catch { }
 
@@ -313,14 +309,14 @@ namespace WelviNia.Service.Scheduler
             {
                 // The job and its triggers are deleted first, so the trigger lookups below
                 // normally find nothing and the triggers are added fresh.
-                scheduler.DeleteJob(new JobKey(string.Format("JOB={0}", Job.ClientJobId), "SQL_BACKUP")).Wait();
+                scheduler.DeleteJob(new JobKey(string.Format("JOB={0}", Job.JobId), "SQL_BACKUP")).Wait();
                 if (Job.JobInfo.ScheduleConfig)
                 {
-                    ITrigger triggerfulltemp = scheduler.GetTrigger(new TriggerKey(string.Format("JOB={0};BackupType={1}", Job.ClientJobId.ToString(), "Full"))).Result;
-                    ITrigger triggerdifftemp = scheduler.GetTrigger(new TriggerKey(string.Format("JOB={0};BackupType={1}", Job.ClientJobId.ToString(), "Diff"))).Result;
-                    ITrigger triggertrantemp = scheduler.GetTrigger(new TriggerKey(string.Format("JOB={0};BackupType={1}", Job.ClientJobId.ToString(), "Tran"))).Result;
+                    ITrigger triggerfulltemp = scheduler.GetTrigger(new TriggerKey(string.Format("JOB={0};BackupType={1}", Job.JobId.ToString(), "Full"))).Result;
+                    ITrigger triggerdifftemp = scheduler.GetTrigger(new TriggerKey(string.Format("JOB={0};BackupType={1}", Job.JobId.ToString(), "Diff"))).Result;
+                    ITrigger triggertrantemp = scheduler.GetTrigger(new TriggerKey(string.Format("JOB={0};BackupType={1}", Job.JobId.ToString(), "Tran"))).Result;
                     IJobDetail job = JobBuilder.Create<BackupJobs>()
-                        .WithIdentity(string.Format("JOB={0}", Job.ClientJobId), "SQL_BACKUP")
+                        .WithIdentity(string.Format("JOB={0}", Job.JobId), "SQL_BACKUP")
                         .Build();
 
                     ITrigger triggerfull = null;
@@ -332,11 +328,11 @@ namespace WelviNia.Service.Scheduler
                         DateTime dtTimedaily = dtTime.Date;
                         dtTimedaily = dtTimedaily.AddMinutes(Convert.ToInt32(Job.JobInfo.RepeatDayHour));
                         triggerfull = TriggerBuilder.Create()
-                            .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.ClientJobId.ToString(), Job.JobInfo.JobType == 0 ? "Full" : "None"))
+                            .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.JobId.ToString(), Job.JobInfo.JobType == 0 ? "Full" : "None"))
                             .WithCronSchedule("0 " + dtTimedaily.Minute.ToString() + " " +
                             dtTimedaily.Hour.ToString() + " 1/1 * ? *")
                             .UsingJobData("BackupType", Job.JobInfo.JobType != 1 ? (int)SqlBackupType.Full : (int)SqlBackupType.None)
-                            .UsingJobData("JobId", Job.ClientJobId)
+                            .UsingJobData("JobId", Job.JobId)
                             .UsingJobData("ScheduleType", "Daily")
                             .WithPriority(7)
                             .Build();
@@ -363,13 +359,13 @@ namespace WelviNia.Service.Scheduler
                         }
                         int repfull = Convert.ToInt32(Job.JobInfo.RepeatHour);
                         triggerfull = TriggerBuilder.Create()
-                           .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.ClientJobId.ToString(),
+                           .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.JobId.ToString(),
                            Job.JobInfo.JobType == 0 ? "Full" : "None"))
                            .StartAt(dtstart)
                            .WithSimpleSchedule(x => x.WithIntervalInMinutes(repfull)
                            .RepeatForever().WithMisfireHandlingInstructionNextWithExistingCount())
                            .UsingJobData("BackupType", Job.JobInfo.JobType != 1 ? (int)SqlBackupType.Full : (int)SqlBackupType.None)
-                           .UsingJobData("JobId", Job.ClientJobId)
+                           .UsingJobData("JobId", Job.JobId)
                            .UsingJobData("ScheduleType", "Hourly")
                            .WithPriority(7)
                            .Build();
@@ -387,12 +383,12 @@ namespace WelviNia.Service.Scheduler
                         {
                             int repdiff = Convert.ToInt32(Job.JobInfo.RepeatDayHourDifferential);
                             triggerdiff = TriggerBuilder.Create()
-                               .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.ClientJobId.ToString(), "Diff"))
+                               .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.JobId.ToString(), "Diff"))
                                .WithSimpleSchedule(x => x.WithIntervalInMinutes(repdiff)
                                .RepeatForever().WithMisfireHandlingInstructionNextWithExistingCount())
                                .StartAt(triggerfull.StartTimeUtc.AddMinutes(repdiff))
                                .UsingJobData("BackupType", (int)SqlBackupType.Diff)
-                               .UsingJobData("JobId", Job.ClientJobId)
+                               .UsingJobData("JobId", Job.JobId)
                                .UsingJobData("ScheduleType", "Hourly")
                                .WithPriority(6)
                                .Build();
@@ -412,12 +408,12 @@ namespace WelviNia.Service.Scheduler
                         {
                             int reptran = Convert.ToInt32(Job.JobInfo.RepeatDayHourTransaction);
                             triggertran = TriggerBuilder.Create()
-                               .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.ClientJobId.ToString(), "Tran"))
+                               .WithIdentity(string.Format("JOB={0};BackupType={1}", Job.JobId.ToString(), "Tran"))
                                .WithSimpleSchedule(x => x.WithIntervalInMinutes(reptran)
                                .RepeatForever().WithMisfireHandlingInstructionNextWithExistingCount())
                                .StartAt(triggerfull.StartTimeUtc.AddMinutes(reptran))
                                .UsingJobData("BackupType", (int)SqlBackupType.Log)
-                               .UsingJobData("JobId", Job.ClientJobId)
+                               .UsingJobData("JobId", Job.JobId)
                                .UsingJobData("ScheduleType", "Hourly")
                                .WithPriority(5)
                                .Build();

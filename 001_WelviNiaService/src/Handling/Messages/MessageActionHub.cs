@@ -23,6 +23,15 @@ namespace WelviNia.Service.Handling.Messages
             [DataMessageType.AutoUpdate] = EnvironmentActions.CheckForUpdate,
             [DataMessageType.DeleteDestination] = DestinationActions.DeleteDestination,
             [DataMessageType.TestDestination] = DestinationActions.TestDestination,
+            [DataMessageType.SaveDestination] = DestinationActions.SaveDestination,
+            [DataMessageType.SaveJob] = JobActions.SaveJob,
+            [DataMessageType.DeleteJob] = JobActions.DeleteJob,
+            [DataMessageType.RunJob] = JobActions.RunJob,
+            [DataMessageType.CancelJob] = JobActions.CancelJob,
+            [DataMessageType.BackupRestore] = JobActions.BackupRestore,
+            [DataMessageType.BackupDownload] = JobActions.BackupDownload,
+            [DataMessageType.BackupDownloadStorage] = JobActions.BackupDownloadStorage,
+            [DataMessageType.BackupDeleteStorage] = JobActions.BackupDeleteStorage,
         };
 
         public static string InvokeAction(IMessage message, ServiceContext context)
