@@ -259,7 +259,8 @@ namespace WelviNia.Service
                                 MessageType = typeInt,
                                 Data = data
                             };
-                            Handling.Messages.MessageActionHub.InvokeAction(message, serviceContext);
+                            message.Data = Handling.Messages.MessageActionHub.InvokeAction(message, serviceContext);
+                            new Sender(serviceContext, new Messages.Client.Core.IMessage[] { message });
                         }
                         catch (Exception ex)
                         {
@@ -322,7 +323,7 @@ namespace WelviNia.Service
 
                         // Last successful backup time from database
                         var lastSuccess = WelviNia.Service.Backups.BackupsContentHandler
-                            .GetLastSuccessTime(job.JobId, clientKey);
+                            .GetLastSuccessTime(job.ClientJobId, clientKey);
 
                         // No successful history — not a missed-backup case, skip
                         if (lastSuccess == null) continue;
@@ -337,7 +338,7 @@ namespace WelviNia.Service
                             $"MissedBackup: Job '{job.JobInfo.JobName}' (id={job.ClientJobId}) — " +
                             $"elapsed={elapsed:F0}min > interval={repeatMinutes}min — triggering Full backup");
 
-                        var jobInfo = new WelviNia.Context.Data.JobDatabaseHandler().GetJobInfo((int)job.ClientJobId);
+                        var jobInfo = new WelviNia.Context.Data.JobDatabaseHandler().GetJobInfo((int)job.JobId);
                         if (jobInfo == null) continue;
 
                         Defs.Job.JobCredentialsInfo credentials = null;
@@ -354,7 +355,7 @@ namespace WelviNia.Service
                             new WelviNia.Service.Job.JobBusiness().RunJob(
                                 Defs.Job.Core.Enums.RunMode.Backup,
                                 jobInfo, credentials,
-                                (int)job.ClientJobId, job.JobId, 0,
+                                (int)job.JobId, job.ClientJobId, 0,
                                 Defs.Job.Core.Enums.SqlBackupType.Full,
                                 null,
                                 JobActions.License);
