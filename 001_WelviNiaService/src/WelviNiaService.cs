@@ -27,6 +27,7 @@ namespace WelviNia.Service
         private volatile ServiceContext _serviceContext;
         private readonly object _syncRoot = new object();
         private PipeServer _pipeServer;
+        private QuickListener _quickListener;
         private IContainer components;
 
         protected ServiceContext ServiceContext
@@ -193,6 +194,7 @@ namespace WelviNia.Service
                     }
                 }
                 catch { }
+                _quickListener?.DropWorker();
                 new WelviNia.Service.Scheduler.TaskScheduler(serviceContext).Stop();
                 _pipeServer?.StopAsync().GetAwaiter().GetResult();
                 new WelviNia.Service.Scheduler.TaskScheduler(serviceContext).Stop();
@@ -237,6 +239,44 @@ namespace WelviNia.Service
             // Missed-backup startup check — runs in background, never blocks service start.
             _ = Task.Run(() => CheckAndRunMissedBackups(serviceContext));
 
+            ConnectHub(serviceContext);
+
+            _quickListener = new QuickListener(ServiceContext);
+            new ConnectionEmitter(serviceContext);
+            new ConnectionCollector(serviceContext);
+            IsStarted = true;
+        }
+
+        /// <summary>
+        /// Device sign-in while the service runs: what StartService does when a ClientKey exists
+        /// (licence, agent online, SignalR), so the agent is online without a restart.
+        /// </summary>
+        internal void OnRegistered()
+        {
+            var serviceContext = ServiceContext;
+            try
+            {
+                ConnectionCollector.SetLicense(serviceContext.ComputerInfo.ClientKey);
+            }
+            catch (Exception ex)
+            {
+                Exceptions.WriteErrorToEventLog("Registration SetLicense failed: " + ex.Message);
+            }
+            try
+            {
+                serviceContext.HubConnection?.DisposeAsync().AsTask().GetAwaiter().GetResult();
+                using var api = Web.Client.ApiClientFactory.Create();
+                api.SetAgentStatusAsync(serviceContext.ComputerInfo.ClientKey, true).GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                Exceptions.WriteErrorToEventLog("Registration SetAgentStatus(online) failed: " + ex.Message);
+            }
+            ConnectHub(serviceContext);
+        }
+
+        private void ConnectHub(ServiceContext serviceContext)
+        {
             // SignalR connection — REST polling remains as fallback.
             try
             {
@@ -282,11 +322,6 @@ namespace WelviNia.Service
             {
                 Exceptions.WriteErrorToEventLog("SignalR connection failed, using REST polling: " + ex.Message);
             }
-
-            new QuickListener(ServiceContext);
-            new ConnectionEmitter(serviceContext);
-            new ConnectionCollector(serviceContext);
-            IsStarted = true;
         }
 
         /// <summary>

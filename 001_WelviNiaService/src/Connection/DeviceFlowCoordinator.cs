@@ -163,6 +163,7 @@ namespace WelviNia.Service.Connection
                 "",
                 true);
             _context.ComputerInfo = info;
+            _context.Service?.OnRegistered();
         }
 
         public DeviceFlowStatusInfo GetStatus()

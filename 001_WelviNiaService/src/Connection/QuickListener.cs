@@ -52,7 +52,7 @@ namespace WelviNia.Service.Connection
             Worker.RunWorkerAsync();
         }
 
-        private void DropWorker()
+        internal void DropWorker()
         {
             var _worker = Worker;
             if (_worker is not null)

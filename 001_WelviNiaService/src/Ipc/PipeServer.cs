@@ -171,15 +171,15 @@ internal sealed class PipeServer
         if (info == null)
             return null;
 
-        SettingsStorage.SaveSettings(
-            info.AccountName ?? "",
-            info.AccessToken ?? "",
+        info = SettingsStorage.SaveSettings(
+            info.AccountName,
+            info.AccessToken,
             info.ClientId,
-            info.ClientKey ?? "",
-            info.ClientName ?? "",
-            info.ClientVersion ?? "",
-            info.IsActive.GetValueOrDefault(),
-            info.WorkingDir ?? "",
+            info.ClientKey,
+            info.ClientName,
+            info.ClientVersion,
+            info.IsActive ?? _context.ComputerInfo?.IsActive ?? false,
+            info.WorkingDir,
             null);
         _context.ComputerInfo = info;
         return info;
@@ -191,7 +191,7 @@ internal sealed class PipeServer
         if (payload == null)
             return null;
 
-        var clientKey = PipeProtocol.Deserialize<Dictionary<string, string>>(payload)?["ClientKey"];
+        var clientKey = PipeProtocol.Deserialize<Dictionary<string, string>>(payload)?["clientKey"];
         if (_context.ComputerInfo?.ClientKey == clientKey)
         {
             _context.ComputerInfo!.IsActive = false;
@@ -201,14 +201,14 @@ internal sealed class PipeServer
         return _context.ComputerInfo;
     }
 
-    /// <param name="payload">Optional JSON object with a <c>MachineName</c> entry.</param>
+    /// <param name="payload">Optional JSON object with a <c>machineName</c> entry.</param>
     private DeviceFlowStartInfo? HandleStartDeviceFlow(string? payload)
     {
         var machine = Environment.MachineName;
         if (payload != null)
         {
             var dict = PipeProtocol.Deserialize<Dictionary<string, string>>(payload);
-            if (dict != null && dict.TryGetValue("MachineName", out var m) && !string.IsNullOrWhiteSpace(m))
+            if (dict != null && dict.TryGetValue("machineName", out var m) && !string.IsNullOrWhiteSpace(m))
                 machine = m;
         }
 
@@ -234,6 +234,7 @@ internal sealed class PipeServer
 
     private object? HandleClearDatabases()
     {
+        new ConfigService(_context).ClearDatabases();
         return null;
     }
 
@@ -243,7 +244,7 @@ internal sealed class PipeServer
             return null;
 
         var request = PipeProtocol.Deserialize<Dictionary<string, int>>(payload);
-        return _context.JobCredentialsService?.GetJobCredentials(request?["Id"] ?? 0);
+        return _context.JobCredentialsService?.GetJobCredentials(request?["id"] ?? 0);
     }
 
     /// <param name="payload">JSON serialized <see cref="JobCredentialsInfo"/> object</param>
@@ -278,7 +279,7 @@ internal sealed class PipeServer
             return null;
 
         var args = PipeProtocol.Deserialize<Dictionary<string, long>>(payload);
-        _context.JobCredentialsService?.DeleteJobCredentialsInfo(args?["Id"] ?? 0);
+        _context.JobCredentialsService?.DeleteJobCredentialsInfo(args?["id"] ?? 0);
         return null;
     }
 
@@ -292,7 +293,7 @@ internal sealed class PipeServer
             return null;
         
         using var api = ApiClientFactory.Create();
-        return await api.RegisterClientAsync(request["AgentName"], request["AgentVersion"]);
+        return await api.RegisterClientAsync(request["agentName"], request["agentVersion"]);
     }
 
     /// <param name="payload">JSON serialized request object</param>
@@ -305,7 +306,7 @@ internal sealed class PipeServer
             return null;
         
         using var api = ApiClientFactory.Create();
-        await api.UpdateClientVersionAsync(request["ClientKey"], request["AgentVersion"]);
+        await api.UpdateClientVersionAsync(request["clientKey"], request["agentVersion"]);
         return null;
     }
     /// <param name="payload">JSON serialized request object</param>
@@ -318,7 +319,7 @@ internal sealed class PipeServer
             return null;
         
         using var api = ApiClientFactory.Create();
-        await api.UpdateClientNameAsync(request["ClientKey"], request["ClientName"]);
+        await api.UpdateClientNameAsync(request["clientKey"], request["clientName"]);
         return null;
     }
 
@@ -332,7 +333,7 @@ internal sealed class PipeServer
             return null;
 
         using var api = ApiClientFactory.Create();
-        return await api.GetComputerExAsync(request.GetValueOrDefault("ClientKey"));
+        return await api.GetComputerExAsync(request.GetValueOrDefault("clientKey"));
     }
     /// <param name="payload">JSON serialized request object</param>
     private async Task<object?> HandleGetAsync(string? payload)
@@ -344,7 +345,7 @@ internal sealed class PipeServer
             return null;
 
         using var api = ApiClientFactory.Create();
-        return await api.GetComputerExAsync(request.GetValueOrDefault("ClientKey"));
+        return await api.GetComputerAsync(request.GetValueOrDefault("clientKey"));
     }
 
     /// <param name="payload">JSON serialized request object</param>
@@ -357,7 +358,7 @@ internal sealed class PipeServer
             return null;
 
         using var api = ApiClientFactory.Create();
-        await api.SetIsActiveAsync(request["ClientKey"], bool.Parse(request["IsActive"]));
+        await api.SetIsActiveAsync(request["clientKey"], bool.Parse(request["isActive"]));
         return null;
     }
 }

@@ -3,6 +3,7 @@ using WelviNia.Defs.AccountContent;
 using WelviNia.Defs.Communication;
 using WelviNia.Provider.Business;
 using WelviNia.Service;
+using WelviNia.Web.Client;
 
 namespace WelviNia.Tests.Fixtures;
 
@@ -35,6 +36,25 @@ internal sealed class ServiceHost : IDisposable
 		}
 		using var pipe = new PipeClient(retryCount: 20, retryDelayMs: 100);
 		pipe.CallAsync<ComputerInfo>("GetComputerIdentificator").GetAwaiter().GetResult();
+	}
+
+	/// <summary>
+	/// Signs this machine in at <see cref="ApiStandIn.Shared"/> (device code asked, approved, exchanged for a token)
+	/// and stores the token file as a device sign-in does; call it before creating the host. Returns the clientKey.
+	/// </summary>
+	public static string Register(string machineName = "service-tests")
+	{
+		var api = ApiStandIn.Shared;
+		using var client = new DeviceFlowClient();
+		var code = client.RequestDeviceCodeAsync(machineName).GetAwaiter().GetResult()!;
+		api.ApproveDevice(code.UserCode);
+		var token = client.PollTokenAsync(code.DeviceCode).GetAwaiter().GetResult()!;
+		TokenStorage.Save(new TokenData
+		{
+			AccessToken = token.AccessToken!, RefreshToken = token.RefreshToken!, ClientKey = token.ClientKey!,
+			MachineId = machineName, ExpiresAt = token.ExpiresAt ?? DateTime.UtcNow, IsActive = true
+		});
+		return token.ClientKey!;
 	}
 
 	/// <summary>Stops the service as the control manager does (OnStop) and waits for Run to end.</summary>
