@@ -1,0 +1,56 @@
+using Newtonsoft.Json;
+using WelviNia.Context.Data;
+using WelviNia.Defs.AccountContent;
+using Newtonsoft.Json.Linq;
+using WelviNia.Defs.Messasges.Data.Destination;
+using WelviNia.Destination.FtpImpl;
+using WelviNia.Messages.Client.Core;
+using WelviNia.Service;
+using WelviNia.Service.Context;
+using WelviNia.Service.Handling.Messages;
+using WelviNia.Tests.Fixtures;
+using WelviNia.Tools.Encryption;
+using Xunit;
+
+namespace WelviNia.Tests.Handling;
+
+[Collection("SettingsFolder")]
+public class DestinationActionsTests
+{
+	const string Key = "destinations-test";
+
+	// Read as JSON: a FluentFTP exception in Error does not read back into an Exception.
+	static JObject Send(int type, object data) =>
+		JObject.Parse(MessageActionHub.InvokeAction(
+			new DataMessage { MessageType = type, Data = JsonConvert.SerializeObject(data), ClientKey = Key },
+			new ServiceContext(new WelviNiaService(), new ComputerInfo { ClientKey = Key })));
+
+	[Fact]
+	public void DestinationIsSavedTestedOverFtpAndDeleted()
+	{
+		var api = ApiStandIn.Shared;
+		using var ftp = new FtpServer();
+		var settings = new TestFtp { Host = ftp.Host, Port = ftp.Port, UserName = ftp.User, Password = CryptographyExt.EncryptString(ftp.Password, true, false) };
+
+		var saved = Send(DataMessageType.SaveDestination, new DestinationDataInfo { DestinationName = "offsite", DestinationType = 2, DestinationSettings = JsonConvert.SerializeObject(settings) });
+		Assert.True((bool)saved["IsSuccess"], saved.ToString());
+		var stored = new DestinationDatabaseHandler().GetDestinationInfo("offsite");
+		Assert.Equal(2, stored.DestinationType);
+		Assert.Contains(api.Agent(Key).GetProperty("destinations").EnumerateArray(),
+			d => d.GetProperty("detail")[0].GetProperty("destinationId").GetInt32() == stored.DestinationId);
+
+		var tested = Send(DataMessageType.TestDestination, settings);
+		Assert.True((bool)tested["IsSuccess"], tested.ToString());
+		Assert.Empty(Directory.GetFiles(ftp.Root));
+
+		settings.Password = CryptographyExt.EncryptString("wrong", true, false);
+		var refused = Send(DataMessageType.TestDestination, settings);
+		Assert.False((bool)refused["IsSuccess"]);
+		Assert.Contains("530", (string)refused["Error"]["Message"]);
+
+		Assert.True((bool)Send(DataMessageType.DeleteDestination, new { DestinationID = stored.DestinationId, JobDestinationId = 9 })["IsSuccess"]);
+		Assert.Null(new DestinationDatabaseHandler().GetDestinationShortInfoExt("offsite"));
+		Assert.Contains(api.Agent(Key).GetProperty("deletedDestinations").EnumerateArray(),
+			d => d.GetProperty("detail").GetProperty("jobDestinationId").GetInt64() == 9);
+	}
+}
