@@ -1380,8 +1380,8 @@ public class JobBusiness
                                  }
                                  catch (Exception ex)
                                  {
-                                    BakList.Where(m => m.container == bakfilename).FirstOrDefault().error = 1;
-                                    ZipList.Where(m => m.container == zipfilename).FirstOrDefault().error = 1;
+                                    BakList.Where(m => m.container == bakfilename).FirstOrDefault()?.error = 1;
+                                    ZipList.Where(m => m.container == zipfilename).FirstOrDefault()?.error = 1;
                                     BackupsContentHandler.SaveBackupLog(true, BackupId, computerInfo.ClientKey,
                                        JsonConvert.SerializeObject(new[] { ex.Message }),
                                        (int)Enums.BackupLogSeverty.Critical,
@@ -1424,8 +1424,8 @@ public class JobBusiness
                      catch (Exception ex)
                      {
                         // Make item failed.."
-                        BakList.Where(m => m.container == bakfilename).FirstOrDefault().error = 1;
-                        ZipList.Where(m => m.container == zipfilename).FirstOrDefault().error = 1;
+                        BakList.Where(m => m.container == bakfilename).FirstOrDefault()?.error = 1;
+                        ZipList.Where(m => m.container == zipfilename).FirstOrDefault()?.error = 1;
                         BackupsContentHandler.SaveBackupLog(true, BackupId, computerInfo.ClientKey,
                            JsonConvert.SerializeObject(new[] { ex.Message }), (int)Enums.BackupLogSeverty.Critical,
                            "DatabaseEngine");
@@ -2332,13 +2332,13 @@ public class JobBusiness
    }
 
    /// <summary>
-   /// Backslash version of CombineUri. Example: "D:\\bk\\" and "a.zip" give "D:\\bk\\a.zip".
+   /// Local-path version of CombineUri (the system's separator). Example: "D:\\bk\\" and "a.zip" give "D:\\bk\\a.zip".
    /// </summary>
    public static string Combine(string uri1, string uri2)
    {
-      uri1 = uri1.TrimEnd('\\');
-      uri2 = uri2.TrimStart('\\');
-      return string.Format("{0}\\{1}", uri1, uri2);
+      uri1 = uri1.TrimEnd(Path.DirectorySeparatorChar);
+      uri2 = uri2.TrimStart(Path.DirectorySeparatorChar);
+      return string.Format("{0}{2}{1}", uri1, uri2, Path.DirectorySeparatorChar);
    }
 
    internal static readonly char[] PathSeparators = { '/', '\\' };
@@ -2381,8 +2381,8 @@ public class JobBusiness
    /// </summary>
    public static void MoveDirectory(string source, string target)
    {
-      var sourcePath = source.TrimEnd('\\', ' ');
-      var targetPath = target.TrimEnd('\\', ' ');
+      var sourcePath = source.TrimEnd(Path.DirectorySeparatorChar, ' ');
+      var targetPath = target.TrimEnd(Path.DirectorySeparatorChar, ' ');
       var files = Directory.EnumerateFiles(sourcePath, "*", SearchOption.AllDirectories)
          .GroupBy(s => Path.GetDirectoryName(s));
       foreach (var folder in files)
