@@ -45,7 +45,7 @@ public class PipeDeviceFlowTests
 		var status = WaitWhilePending();
 		Assert.Equal("denied", status.Status);
 		Assert.False(status.Registered);
-		Assert.False(TokenStorage.HasToken);
+		Assert.True(PipeChannels.GetComputerIdentificator().IsUnregistered);
 
 		PipeChannels.StartDeviceFlow("again");
 		PipeChannels.CancelDeviceFlow();

@@ -20,11 +20,13 @@ public class PipeIdentityTests
 		Assert.Equal(key, id.ClientKey);
 		Assert.Equal("identity-tests", id.ClientName);
 
-		// The config app's rename sends the key and the new name only.
+		// The config app's rename: the name to the API, then RegisterComputer with the key and the new name only.
+		PipeChannels.UpdateClientSettings(key, "renamed");
 		var renamed = PipeChannels.RegisterComputer(new ComputerInfo { ClientKey = key, ClientName = "renamed" });
 		Assert.True(renamed.IsActive);
 		TokenStorage.InvalidateCache();
 		Assert.Equal(id.AccessToken, TokenStorage.Load()!.AccessToken);
+		Assert.Equal("renamed", TokenStorage.Load()!.MachineId);
 		Assert.Equal("renamed", PipeChannels.GetComputerIdentificator().ClientName);
 
 		PipeChannels.SaveJobCredentials(new JobCredentialsInfo { Server = "127.0.0.1,1", UserName = "sa", Password = "pw" });
