@@ -1360,8 +1360,8 @@ public class JobBusiness
                                  }
                                  catch (Exception ex)
                                  {
-                                    BakList.Where(m => m.container == bakfilename).FirstOrDefault().error = 1;
-                                    ZipList.Where(m => m.container == zipfilename).FirstOrDefault().error = 1;
+                                    BakList.Where(m => m.container == bakfilename).FirstOrDefault()?.error = 1;
+                                    ZipList.Where(m => m.container == zipfilename).FirstOrDefault()?.error = 1;
                                     BackupsContentHandler.SaveBackupLog(true, BackupId, computerInfo.ClientKey,
                                        JsonConvert.SerializeObject(new[] { ex.Message }),
                                        (int)Enums.BackupLogSeverty.Critical,
@@ -1398,8 +1398,8 @@ public class JobBusiness
                                  }
                                  catch (Exception ex)
                                  {
-                                    BakList.Where(m => m.container == bakfilename).FirstOrDefault().error = 1;
-                                    ZipList.Where(m => m.container == zipfilename).FirstOrDefault().error = 1;
+                                    BakList.Where(m => m.container == bakfilename).FirstOrDefault()?.error = 1;
+                                    ZipList.Where(m => m.container == zipfilename).FirstOrDefault()?.error = 1;
                                     BackupsContentHandler.SaveBackupLog(true, BackupId, computerInfo.ClientKey,
                                        JsonConvert.SerializeObject(new[] { ex.Message }),
                                        (int)Enums.BackupLogSeverty.Critical,
