@@ -26,6 +26,9 @@ internal sealed class ServiceHost : IDisposable
 		if (Environment.GetEnvironmentVariable(EnvironmentInfoBase.SettingsPathVariable) == null)
 			Environment.SetEnvironmentVariable(EnvironmentInfoBase.SettingsPathVariable,
 				Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welvinia-tests-" + Guid.NewGuid().ToString("N"))).FullName);
+		// The service blocks pool threads (workers that sleep, sync-over-async calls); without spare threads
+		// each pipe call waits for the pool to grow.
+		ThreadPool.SetMinThreads(64, 64);
 		_thread = new Thread(() => ServiceBase.Run(Service)) { IsBackground = true, Name = "ServiceHost" };
 		_thread.Start();
 		var deadline = DateTime.UtcNow.AddSeconds(30);
