@@ -193,6 +193,13 @@ public class JobBusiness
       var computerInfo = SettingsStorage.ReadSettings();
       var workingFolder = UserWorkingFolders.GetWorkingFolders(jobCredentialsInfo, computerInfo.WorkingDir);
 
+      // A database object comes with its chain: the same database's objects in the backups that
+      // RestoreUtility lists for it (full, differential, logs, in that order).
+      BackupObjects = BackupObjects.SelectMany(o => o.ObjectType != 1 ? new[] { o } : new RestoreUtility()
+         .GetBackupsForRestore(o.ObjectId, o.ClientKey).SelectMany(b => BackupsContentHandler.GetBackupObjects(
+            b.GetProperty("backupId").GetInt64(), o.ClientKey).Deserialize<List<BackupObjects>>(JsonSerializerOptions.Web))
+         .Where(c => c.ObjectName == o.ObjectName)).DistinctBy(c => c.ObjectId).ToList();
+
       var restoreList = new List<RestoreList>();
       var backgroundWorker4 = new BackgroundWorker();
       backgroundWorker4.WorkerReportsProgress = true;
@@ -379,6 +386,16 @@ public class JobBusiness
       // Extraction starts only after every download has finished.
       backgroundWorker4.RunWorkerCompleted += (sender4, args4) =>
       {
+         // Each downloaded archive (its local path, without " p4suc") goes on with its object's facts.
+         foreach (object[] d in (ArrayList)args4.Result)
+         {
+            var o = BackupObjects.First(m => m.ObjectId == (long)d[0]);
+            var file = ((string)d[3])[..^" p4suc".Length];
+            restoreList.Add(new RestoreList { FullFileName = file, ArchiveName = Path.GetFileName(file), ObjectName = o.ObjectName,
+               RestorePath = o.RestorePath, ArchiveType = o.ObjectType ?? 0, SqlBackupType = o.SqlBackupType ?? 0,
+               ObjectId = o.ObjectId, ClientKey = o.ClientKey });
+         }
+
          //Background worker3 extract archive
          var backgroundWorker3 = new BackgroundWorker();
          backgroundWorker3.WorkerReportsProgress = true;
@@ -437,9 +454,9 @@ public class JobBusiness
                                  {
                                     tmp.ExtractFile(Path.GetFileNameWithoutExtension(fileinfo.Name) + ".bak",
                                        fileStream);
-                                    // Retries while the written file is still empty. On the third
+                                    // Retries while nothing was written to the stream. On the third
                                     // attempt the loop exits whatever the length.
-                                    if (new FileInfo(fileStream.Name).Length > 0 || count == 3)
+                                    if (fileStream.Length > 0 || count == 3)
                                        break;
                                     Thread.Sleep(10000);
                                  }
@@ -484,7 +501,7 @@ public class JobBusiness
                                  {
                                     tmp.ExtractFile(Path.GetFileNameWithoutExtension(fileinfo.Name) + ".bak",
                                        fileStream);
-                                    if (new FileInfo(fileStream.Name).Length > 0 || count == 3)
+                                    if (fileStream.Length > 0 || count == 3)
                                        break;
                                     Thread.Sleep(10000);
                                  }
@@ -500,7 +517,7 @@ public class JobBusiness
                   catch (Exception ex)
                   {
                      BackupsContentHandler.UpdateBackupObjectsProgressPercentage(item.ObjectId, item.ClientKey, 100,
-                        "Error:" + ex.Message);
+                        item.Message = "Error:" + ex.Message);
                   }
                }
 
@@ -522,8 +539,9 @@ public class JobBusiness
                var realrestoreList = new List<RestoreList>();
                // Groups the extracted items by database name. The item with the highest ObjectId
                // represents the group, and all items in the group become its backup points, so
-               // that a full backup and its follow-ups are restored together in one call.
-               foreach (var item in restoreList.Select(m => new { m.ObjectName }).Distinct().ToList())
+               // that a full backup and its follow-ups are restored together in one call. A name
+               // with an archive that did not extract is not restored.
+               foreach (var item in restoreList.GroupBy(m => m.ObjectName).Where(g => g.All(m => m.FinalArchiveName != null)).Select(g => new { ObjectName = g.Key }).ToList())
                {
                   RestoreList d = restoreList.Where(m => m.ObjectName == item.ObjectName).OrderByDescending(m => m.ObjectId)
                      .FirstOrDefault();
@@ -559,7 +577,7 @@ public class JobBusiness
                      catch (Exception ex)
                      {
                         BackupsContentHandler.UpdateBackupObjectsProgressPercentage(item.ObjectId, item.ClientKey,
-                           100, "Error:" + ex.Message);
+                           100, item.Message = "Error:" + ex.Message);
                      }
                }
                catch (Exception ex)
@@ -569,11 +587,11 @@ public class JobBusiness
 
             backgroundWorker2.RunWorkerCompleted += (sender2, args2) =>
             {
-               // Runs for every item, including failed ones. It deletes both the extracted file
-               // and the downloaded archive.
+               // Runs for every item, including failed ones, which (with the rest of their name) keep
+               // the error. It deletes both the extracted file and the downloaded archive.
                foreach (var restoreitem in restoreList)
                {
-                  restoreitem.Message = restoreitem.ObjectName + " p3suc";
+                  restoreitem.Message = restoreList.FirstOrDefault(m => m.ObjectName == restoreitem.ObjectName && m.Message?.StartsWith("Error:") == true)?.Message ?? restoreitem.ObjectName + " p3suc";
                   BackupsContentHandler.UpdateBackupObjectsProgressPercentage(restoreitem.ObjectId, restoreitem.ClientKey, 100,
                      restoreitem.Message);
                   try
