@@ -106,22 +106,23 @@ public sealed class RestoreTests : IDisposable
 		File.WriteAllBytes(DatabaseFile, [.. File.ReadAllBytes(DatabaseFile)[..21], .. System.Text.Encoding.UTF8.GetBytes(content)]);
 
 	[Fact]
-	public void DatabaseIsRestoredFromTheDifferentialWithItsFullBackupOverFtp()
+	public void DatabaseIsRestoredFromALogBackupWithItsFullAndDifferentialOverFtp()
 	{
 		var job = NewJob("Ftp");
 		var full = Backup(job, SqlBackupType.Full)[0];
 		ChangeDatabase("orders 1,2,3,4");
 		var diff = Backup(job, SqlBackupType.Diff)[0];
-		Assert.Equal((int)SqlBackupType.Diff, diff.SqlBackupType);
+		ChangeDatabase("orders 1,2,3,4,5");
+		var log = Backup(job, SqlBackupType.LogTran)[0];
+		Assert.Equal([1, 2, 3], new[] { full, diff, log }.Select(o => o.SqlBackupType));
 		ChangeDatabase("lost");
 
-		// The restore asks for the differential only; the full backup comes with it from the API.
-		Restore(job, Payload(diff));
-		WaitForRestore(full, diff);
+		// The restore asks for the log only; the full and differential backups come with it from the API.
+		Restore(job, Payload(log));
+		WaitForRestore(full, diff, log);
 
-		Assert.EndsWith("orders 1,2,3,4", File.ReadAllText(DatabaseFile));
-		Assert.Equal("Sales p3suc", Process(diff));
-		Assert.Equal("Sales p3suc", Process(full));
+		Assert.EndsWith("orders 1,2,3,4,5", File.ReadAllText(DatabaseFile));
+		Assert.All(new[] { full, diff, log }, o => Assert.Equal("Sales p3suc", Process(o)));
 		Assert.Equal(DatabaseInfo.OnlineStatus, DatabaseInfo.GetDatabaseInfo(sql.Credentials(), "Sales").Status);
 		Assert.Empty(Directory.GetFiles(work, "*.bak"));
 	}
