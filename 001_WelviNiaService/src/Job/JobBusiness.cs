@@ -541,7 +541,8 @@ public class JobBusiness
                // represents the group, and all items in the group become its backup points, so
                // that a full backup and its follow-ups are restored together in one call. A name
                // with an archive that did not extract is not restored.
-               foreach (var item in restoreList.GroupBy(m => m.ObjectName).Where(g => g.All(m => m.FinalArchiveName != null)).Select(g => new { ObjectName = g.Key }).ToList())
+               foreach (var item in restoreList.GroupBy(m => m.ObjectName).Where(g => g.All(m => m.FinalArchiveName != null))
+                           .Select(g => new { ObjectName = g.Key }).ToList())
                {
                   RestoreList d = restoreList.Where(m => m.ObjectName == item.ObjectName).OrderByDescending(m => m.ObjectId)
                      .FirstOrDefault();
@@ -591,7 +592,8 @@ public class JobBusiness
                // the error. It deletes both the extracted file and the downloaded archive.
                foreach (var restoreitem in restoreList)
                {
-                  restoreitem.Message = restoreList.FirstOrDefault(m => m.ObjectName == restoreitem.ObjectName && m.Message?.StartsWith("Error:") == true)?.Message ?? restoreitem.ObjectName + " p3suc";
+                  restoreitem.Message = restoreList.FirstOrDefault(m => m.ObjectName == restoreitem.ObjectName
+                     && m.Message?.StartsWith("Error:") == true)?.Message ?? restoreitem.ObjectName + " p3suc";
                   BackupsContentHandler.UpdateBackupObjectsProgressPercentage(restoreitem.ObjectId, restoreitem.ClientKey, 100,
                      restoreitem.Message);
                   try
