@@ -55,11 +55,7 @@ namespace WelviNia.Service.Handling
             var jobs = JsonConvert.DeserializeObject<JobsExt>(message.Data).Jobs;
             new Scheduler.TaskScheduler(context).DeleteJob((int)jobs.JobId);
             new JobDatabaseHandler().DeleteJobInfo((int)jobs.ClientJobId);
-            return new DataActionResult
-            {
-                MessageType = message.MessageType,
-                IsSuccess = true
-            };
+            return Succeeded(message);
         }
 
         public static object RunJob(IMessage message, ServiceContext context)
@@ -72,22 +68,14 @@ namespace WelviNia.Service.Handling
                                          SqlBackupType.Full, null, License);
             }
 
-            return new DataActionResult
-            {
-                MessageType = message.MessageType,
-                IsSuccess = true
-            };
+            return Succeeded(message);
         }
 
         public static object CancelJob(IMessage message, ServiceContext context)
         {
             var cancel = JsonConvert.DeserializeObject<JobCancel>(message.Data);
             new JobBusiness().CancelJob(cancel.BackupId, cancel.ClientKey, cancel.Message);
-            return new DataActionResult
-            {
-                MessageType = message.MessageType,
-                IsSuccess = true
-            };
+            return Succeeded(message);
         }
 
         public static object BackupRestore(IMessage message, ServiceContext context)
@@ -100,11 +88,7 @@ namespace WelviNia.Service.Handling
                                                 download.BackupId, download.BackupObjects);
             }
 
-            return new DataActionResult
-            {
-                MessageType = message.MessageType,
-                IsSuccess = true
-            };
+            return Succeeded(message);
         }
 
         public static object BackupDownload(IMessage message, ServiceContext context)
@@ -117,11 +101,7 @@ namespace WelviNia.Service.Handling
                                                 download.BackupId, download.BackupObjects);
             }
 
-            return new DataActionResult
-            {
-                MessageType = message.MessageType,
-                IsSuccess = true
-            };
+            return Succeeded(message);
         }
 
         public static object BackupDownloadStorage(IMessage message, ServiceContext context)
@@ -129,11 +109,7 @@ namespace WelviNia.Service.Handling
             var storage = JsonConvert.DeserializeObject<BackupDownloadStorage>(message.Data);
             new JobBusiness().BackupDownlodStorage(storage.ObjectId, storage.UserId, storage.ClientKey,
                                                    storage.BackupObjects);
-            return new DataActionResult
-            {
-                MessageType = message.MessageType,
-                IsSuccess = true
-            };
+            return Succeeded(message);
         }
 
         public static object BackupDeleteStorage(IMessage message, ServiceContext context)
@@ -141,12 +117,11 @@ namespace WelviNia.Service.Handling
             var storage = JsonConvert.DeserializeObject<BackupDownloadStorage>(message.Data);
             new JobBusiness().BackupDeleteStorage(storage.ObjectId, storage.UserId, storage.ClientKey,
                                                   storage.BackupObjects);
-            return new DataActionResult
-            {
-                MessageType = message.MessageType,
-                IsSuccess = true
-            };
+            return Succeeded(message);
         }
+
+        private static DataActionResult Succeeded(IMessage message) =>
+            new() { MessageType = message.MessageType, IsSuccess = true };
 
         /// <summary>
         /// The job by this agent's id and its credentials (Instance, else 0), as the scheduled run looks them up.
