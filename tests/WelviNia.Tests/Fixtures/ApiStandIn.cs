@@ -31,16 +31,7 @@ public sealed class ApiStandIn : IDisposable
 
 	public ApiStandIn()
 	{
-		var root = AppContext.BaseDirectory;
-		while (!File.Exists(Path.Combine(root, "WelviNia.sln")))
-			root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))
-				?? throw new InvalidOperationException("WelviNia.sln not found above " + AppContext.BaseDirectory);
-#if DEBUG
-		const string configuration = "Debug";
-#else
-		const string configuration = "Release";
-#endif
-		var dll = Path.Combine(root, "stubs", "api", "bin", configuration, "net10.0", "WelviNiaApiStandIn.dll");
+		var dll = StandInBuild.Dll("api", "WelviNiaApiStandIn");
 
 		var listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();

@@ -19,16 +19,7 @@ public sealed class SqlServerStandIn : IDisposable
 
 	public SqlServerStandIn()
 	{
-		var root = AppContext.BaseDirectory;
-		while (!File.Exists(Path.Combine(root, "WelviNia.sln")))
-			root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar))
-				?? throw new InvalidOperationException("WelviNia.sln not found above " + AppContext.BaseDirectory);
-#if DEBUG
-		const string configuration = "Debug";
-#else
-		const string configuration = "Release";
-#endif
-		var dll = Path.Combine(root, "stubs", "sqlserver", "bin", configuration, "net10.0", "WelviNiaSqlServerStandIn.dll");
+		var dll = StandInBuild.Dll("sqlserver", "WelviNiaSqlServerStandIn");
 		var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
 		{
 			RedirectStandardOutput = true,

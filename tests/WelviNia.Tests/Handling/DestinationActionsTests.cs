@@ -19,11 +19,7 @@ public class DestinationActionsTests
 {
 	const string Key = "destinations-test";
 
-	// Read as JSON: a FluentFTP exception in Error does not read back into an Exception.
-	static JObject Send(int type, object data) =>
-		JObject.Parse(MessageActionHub.InvokeAction(
-			new DataMessage { MessageType = type, Data = JsonConvert.SerializeObject(data), ClientKey = Key },
-			new ServiceContext(new WelviNiaService(), new ComputerInfo { ClientKey = Key })));
+	static JObject Send(int type, object data) => HubMessage.Send(Key, type, data);
 
 	[Fact]
 	public void DestinationIsSavedTestedOverFtpAndDeleted()

@@ -19,10 +19,7 @@ public class EnvironmentActionsTests
 {
 	const string Key = "environment-test";
 
-	static JObject Send(int type, object data) =>
-		JObject.Parse(MessageActionHub.InvokeAction(
-			new DataMessage { MessageType = type, Data = JsonConvert.SerializeObject(data), ClientKey = Key },
-			new ServiceContext(new WelviNiaService(), new ComputerInfo { ClientKey = Key })));
+	static JObject Send(int type, object data) => HubMessage.Send(Key, type, data);
 
 	[Fact]
 	public void DatabasesAreListedAndWorkingDirectoryIsTested()
