@@ -17,6 +17,9 @@ public sealed class ApiStandIn : IDisposable
 	{
 		var api = new ApiStandIn();
 		api.WriteServiceConfig(AppContext.BaseDirectory);
+		// A test that reached the API before (an error log, say) cached the default address: read the file again.
+		typeof(WelviNia.Web.Client.ApiClientFactory).GetField("_cachedBaseUrl",
+			System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.SetValue(null, null);
 		AppDomain.CurrentDomain.ProcessExit += (_, _) => api.Dispose();
 		return api;
 	});
