@@ -1,13 +1,9 @@
 using Newtonsoft.Json;
 using WelviNia.Context.Data;
-using WelviNia.Defs.AccountContent;
 using Newtonsoft.Json.Linq;
 using WelviNia.Defs.Messasges.Data.Destination;
 using WelviNia.Destination.FtpImpl;
 using WelviNia.Messages.Client.Core;
-using WelviNia.Service;
-using WelviNia.Service.Context;
-using WelviNia.Service.Handling.Messages;
 using WelviNia.Tests.Fixtures;
 using WelviNia.Tools.Encryption;
 using Xunit;

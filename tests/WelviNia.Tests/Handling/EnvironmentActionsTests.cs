@@ -1,12 +1,7 @@
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WelviNia.Context.Data;
-using WelviNia.Defs.AccountContent;
 using WelviNia.Defs.Messasges.Data.Environment;
 using WelviNia.Messages.Client.Core;
-using WelviNia.Service;
-using WelviNia.Service.Context;
-using WelviNia.Service.Handling.Messages;
 using WelviNia.Tests.Fixtures;
 using WelviNia.Tools.Encryption;
 using WelviNia.Web.Client;
