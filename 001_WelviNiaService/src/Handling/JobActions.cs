@@ -35,6 +35,10 @@ namespace WelviNia.Service.Handling
         {
             var jobs = JsonConvert.DeserializeObject<JobsExt>(message.Data).Jobs;
             jobs.JobId = new JobDatabaseHandler().SaveJobInfo(jobs.JobId, jobs.ClientJobId, jobs.JobInfo);
+            if (jobs.JobId == 0)
+            {
+                jobs.JobId = new JobDatabaseHandler().LoadJobShortInfo(jobs.ClientJobId, true)?.Id ?? 0;
+            }
             var nextRun = new Scheduler.TaskScheduler(context).UpdateJob(jobs);
             if (jobs.JobInfo.ScheduleConfig)
             {

@@ -105,12 +105,12 @@ namespace WelviNia.Context.Data
         }
 
         /// <summary>
-        /// isGlobalId chooses JobModel.JobId in both branches, so the lookup is always by JobId.
+        /// isGlobalId looks the job up by the server's ClientJobId rather than the local JobId.
         /// </summary>
         private Defs.Messasges.Data.Job.JobShortInfo LoadJobShortInfo(long jobId, DbConnection connection, TransactionHandler transaction = null, bool isGlobalId = false)
         {
 
-            var id = (isGlobalId) ? JobModel.JobId : JobModel.JobId;
+            var id = (isGlobalId) ? JobModel.ClientJobId : JobModel.JobId;
             string query = $"select [JobName], [IsScheduled], [JobId] from [Job] where [{id}] = @{id}";
             Defs.Messasges.Data.Job.JobShortInfo result = null;
 
@@ -302,7 +302,7 @@ namespace WelviNia.Context.Data
         /// <summary>
         /// Upsert for a job. A positive jobId is checked first, then a positive ClientJobId. The
         /// update is keyed on JobId when jobId &gt; 0, and on ClientJobId otherwise. Returns the
-        /// new rowid on insert, or the row's JobId on update.
+        /// new rowid on insert, or jobId on update.
         /// </summary>
         internal long SaveJobInfo(long jobId, long ClientJobId, Job info, DbConnection connection, TransactionHandler transaction = null)
         {
@@ -348,7 +348,7 @@ namespace WelviNia.Context.Data
                     {
                         // Example: jobId 0 with ClientJobId 42 found gives "where [ClientJobId] =
                         // @ClientJobId".
-                        var wherekey = (jobId > 0) ? "where [JobId] = @JobId" : "where [ClientJobId] = @ClientJobId; select [JobId] from [Job] where [ClientJobId] = @ClientJobId";
+                        var wherekey = (jobId > 0) ? "where [JobId] = @JobId" : "where [ClientJobId] = @ClientJobId";
                         command.CommandText = updateQuery.Replace("@WHEREKEY", wherekey);
                     }
                     // Every parameter is bound whichever query is used. The ones the chosen
@@ -369,8 +369,8 @@ namespace WelviNia.Context.Data
 
                     if (reader.Read())
                     {
-                        // On insert this reads last_insert_rowid(), narrowed to int; an update by
-                        // ClientJobId reads the row's JobId; an update by JobId keeps jobId.
+                        // On insert this reads last_insert_rowid(), narrowed to int. An update
+                        // returns no rows, so result keeps the value of jobId.
                         result =(int) reader.GetInt64(0);
                     }
                 }
