@@ -408,8 +408,6 @@ sealed class Session(TcpClient client, Store store, string user, string password
     bool Is(string statement, string pattern) =>
         (m = Regex.Match(statement, "^" + pattern.Replace("{V}", V).Replace("{N}", N) + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline)).Success;
 
-    bool IsText(string statement, string text) => Is(statement, Regex.Escape(text).Replace(@"\ ", @"\s+"));
-
     /// <summary>The value of a parameter or literal, or the name in brackets or bare.</summary>
     object Value(int group)
     {
@@ -477,15 +475,6 @@ sealed class Session(TcpClient client, Store store, string user, string password
     /// <summary>Executes one statement; gives the row count of a result set, or null.</summary>
     long? Execute(string s)
     {
-        if (Is(s, @"use\s+{N}"))
-        {
-            var d = store.Need(Str(1));
-            if (d.State != 0)
-                throw new SqlErr(927, $"Database '{d.Name}' cannot be opened. It is in the middle of a restore.", 14);
-            w.EnvChange(1, d.Name, db);
-            db = d.Name;
-            return null;
-        }
         if (Is(s, @"select\s+name\s+from\s+sys\.databases"))
             return Rows(["name"], ['S'], store.Names().Select(n => new object[] { n }));
         if (Is(s, @"exec\s+sp_databases"))
@@ -504,11 +493,6 @@ sealed class Session(TcpClient client, Store store, string user, string password
         }
         if (Is(s, @"select\s+isnull\(last_log_backup_lsn,\s*0\)\s+from\s+sys\.database_recovery_status\s+where\s+database_id\s*=\s*db_id\({V}\)"))
             return Rows([""], ['N'], store.Load(Str(1)) is { } d ? [[(decimal)d.Lsn]] : []);
-        if (IsText(s, "select q1.[name], q1.[physical_name], case when q1.[type] = 1 then 'LOG' else 'DATA' end as [file_type] from sys.database_files q1"))
-            return Row(["name", "physical_name", "file_type"], ['S', 'S', 'S'], db, store.DbPath(db), "DATA");
-        if (IsText(s, "select db_name(q1.[database_id]) as database_name, q1.[name], q1.[physical_name], case when q1.[type] = 1 then 'LOG' else 'DATA' end as [file_type] from sys.master_files q1"))
-            return Rows(["database_name", "name", "physical_name", "file_type"], ['S', 'S', 'S', 'S'],
-                store.Names().Select(n => new object[] { n, n, store.DbPath(n), "DATA" }));
         if (Is(s, @"backup\s+(database|log)\s+{N}\s+to\s+disk\s*=\s*{V}(?:\s+with\s+(.+))?"))
             return Backup(m.Groups[1].Value.Equals("log", StringComparison.OrdinalIgnoreCase), store.Need(Str(2)), Str(3),
                 Options(4, "DIFFERENTIAL", "COPY_ONLY", "INIT", "NOINIT", "FORMAT", "CHECKSUM", "STATS"));
@@ -532,14 +516,6 @@ sealed class Session(TcpClient client, Store store, string user, string password
             if (store.Find(name) != null)
                 throw new SqlErr(1801, $"Database '{name}' already exists. Choose a different database name.");
             store.Save(new Db { Name = name });
-            return null;
-        }
-        if (Is(s, @"drop\s+database\s+{N}"))
-        {
-            string name = Str(1);
-            if (Store.SystemNames.Contains(name, StringComparer.OrdinalIgnoreCase))
-                throw new SqlErr(3708, $"Cannot drop the database '{name}' because it is a system database.");
-            File.Delete(store.DbPath(store.Find(name) ?? throw new SqlErr(3701, $"Cannot drop the database '{name}', because it does not exist or you do not have permission.", 11)));
             return null;
         }
         throw new SqlErr(50000, $"The SQL Server stand-in does not execute this statement: {s}");

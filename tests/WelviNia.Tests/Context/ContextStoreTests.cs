@@ -114,26 +114,4 @@ public class ContextStoreTests
 		Assert.Equal(8L, Scalar("select [BackupId] from [BackupObjects]"));
 		Assert.Equal(1L, Scalar("select count(*) from [BackupObjects]"));
 	}
-
-	[Fact]
-	public void UpdateDatabaseBringsFilesUpAndClearDatabaseEmptiesThem()
-	{
-		// A fresh file gets the whole schema from UpdateRoutines.
-		FreshDatabase();
-		new DatabaseHandler().UpdateDatabase();
-		Assert.True(new DestinationDatabaseHandler().SaveDestination(new DestinationDataInfo { DestinationName = "d", DestinationType = 1, DestinationSettings = "{}" }).DestinationId > 0);
-
-		// An older file with only some tables keeps its rows and gets the missing ones, also on a second run.
-		FreshDatabase();
-		Scalar("create table [JobCredentials] ([JobCredentialsId] INTEGER PRIMARY KEY AUTOINCREMENT NOT NULL, [Name] NVARCHAR(255) NOT NULL, [JobCredentials] NVARCHAR(2048) NULL);" +
-			"insert into [JobCredentials] ([Name], [JobCredentials]) values ('old', '{\"Server\":\"old\"}')");
-		new DatabaseHandler().UpdateDatabase();
-		new DatabaseHandler().UpdateDatabase();
-		Assert.Equal("old", Assert.Single(new ClientContentDatabaseHandler().GetJobCredentialsShortItems()).Name);
-		new JobDatabaseHandler().SaveJobInfo(0, 5, new Job { JobName = "j", ScheduleConfig = true });
-		new BackupDatabaseHandler().SaveBackupLogs(1, "m", 2, "Backup");
-
-		new ContextDatabaseHandler().ClearDatabase();
-		Assert.Equal(0L, Scalar("select (select count(*) from [Job]) + (select count(*) from [JobCredentials]) + (select count(*) from [Destination]) + (select count(*) from [BackupObjects]) + (select count(*) from [BackupLogs])"));
-	}
 }

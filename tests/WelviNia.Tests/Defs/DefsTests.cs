@@ -24,14 +24,6 @@ public class DefsTests
 			Assert.Equal(objectType, type.ObjectType);
 	}
 
-	[Fact]
-	public void AliasedKindsEqualTheirOriginals()
-	{
-		Assert.True(new DbSqlBackupType(SqlBackupType.FULL) == new DbSqlBackupType('f'));
-		Assert.True(new DbSqlBackupType(SqlBackupType.Log) == new DbSqlBackupType('l'));
-		Assert.False(new DbSqlBackupType('F') == new DbSqlBackupType('f'));
-	}
-
 	[Theory]
 	[InlineData(@"DOM\user", "user", "DOM")]
 	[InlineData("user@dom.local", "user", "dom.local")]

@@ -1,6 +1,9 @@
+using System.Text.Json;
 using Newtonsoft.Json.Linq;
+using WelviNia.Context.Data;
 using WelviNia.Defs.AccountContent;
 using WelviNia.Defs.Messasges.Data.Common;
+using WelviNia.Defs.Messasges.Data.Environment;
 using WelviNia.Messages.Client.Core;
 using WelviNia.Service;
 using WelviNia.Service.Connection;
@@ -10,6 +13,7 @@ using WelviNia.Service.Handling.Messages;
 using WelviNia.Service.Job;
 using WelviNia.Service.Scheduler;
 using WelviNia.Tests.Fixtures;
+using WelviNia.Tools.Encryption;
 using Xunit;
 
 namespace WelviNia.Tests.Handling;
@@ -24,21 +28,43 @@ public class MessageActionHubTests
 
 	static string ErrorMessage(JObject result) => (string)(result["Error"] as JObject)?["Message"];
 
-	public static TheoryData<int> MessageTypes()
+	/// <summary>
+	/// A command queued on the portal reaches the running, signed-in service over SignalR, goes through
+	/// MessageActionHub and comes back to the portal through Sender.
+	/// </summary>
+	[Fact]
+	public void APortalCommandIsDeliveredOverTheHubAndItsResultSentBack()
 	{
-		var types = new TheoryData<int>();
-		foreach (var field in typeof(DataMessageType).GetFields())
-			if ((int)field.GetRawConstantValue() != DataMessageType.None) types.Add((int)field.GetRawConstantValue());
-		return types;
+		var key = ServiceHost.Register("hub-command-tests");
+		using var sql = new SqlServerStandIn();
+		sql.CreateDatabase("sales", "rows");
+		var credentials = sql.Credentials();
+		credentials.Password = credentials.Password.EncryptString(true, true);
+		int id = new ClientContentDatabaseHandler().SaveJobCredentials(credentials).CredentialsId;
+		using var host = new ServiceHost();
+		var api = host.Api;
+		Assert.True(Until(() => api.Agent(key).GetProperty("hubConnected").GetBoolean()), "the service did not connect to the hub");
+
+		long messageId = api.QueueCommand(key, DataMessageType.RequestEnvironment,
+			new ResponseEnvironmentDataInfo { CredentialsId = id, IncludeDatabases = true });
+		JsonElement result = default;
+		Assert.True(Until(() => api.Agent(key).GetProperty("results").EnumerateArray()
+			.Any(r => (result = r.GetProperty("message")).GetProperty("messageId").GetInt64() == messageId)), "no result came back");
+		var command = api.Agent(key).GetProperty("commands").EnumerateArray().Single(c => c.GetProperty("messageId").GetInt64() == messageId);
+		Assert.NotEqual(JsonValueKind.Null, command.GetProperty("connectionId").ValueKind);
+		var environment = JObject.Parse(result.GetProperty("data").GetString());
+		Assert.Contains("sales", environment["SqlServersInfo"][sql.Server].Select(d => (string)d["Name"]));
 	}
 
-	[Theory]
-	[MemberData(nameof(MessageTypes))]
-	public void EveryMessageTypeReachesItsHandler(int type)
+	static bool Until(Func<bool> condition)
 	{
-		_ = ApiStandIn.Shared;
-		var result = Invoke(type, "{}");
-		Assert.DoesNotContain("Unknown message type", ErrorMessage(result) ?? "");
+		var deadline = DateTime.UtcNow.AddSeconds(30);
+		while (!condition())
+		{
+			if (DateTime.UtcNow > deadline) return false;
+			Thread.Sleep(200);
+		}
+		return true;
 	}
 
 	[Fact]

@@ -18,7 +18,9 @@ public class ServiceStartTests
 			var info = PipeChannels.GetComputerIdentificator();
 			Assert.Equal(Environment.MachineName, info.ClientName);
 			Assert.True(info.IsUnregistered);
-			Assert.True(PipeChannels.GetProductVersion().MajorVersion >= 0);
+			var version = typeof(WelviNia.Service.WelviNiaService).Assembly.GetName().Version!;
+			var answered = PipeChannels.GetProductVersion();
+			Assert.Equal((version.Major, version.Minor, version.Build), (answered.MajorVersion, answered.MinorVersion, answered.PatchVersion));
 		}
 		Assert.False(host.Service.IsStarted);
 	}
