@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using WelviNia.Context.Data;
 using WelviNia.Defs.Job;
+using WelviNia.Tools.Encryption;
 
 namespace WelviNia.Tests.Fixtures;
 
@@ -40,6 +42,17 @@ public sealed class SqlServerStandIn : IDisposable
 	/// <summary>Credentials that reach the stand-in; another password gives a failing login.</summary>
 	public JobCredentialsInfo Credentials(string password = null) =>
 		new() { Server = Server, UserName = User, Password = password ?? Password };
+
+	/// <summary>
+	/// Saves the credentials in the agent's local store as the config app sends them (password encrypted); returns
+	/// their id.
+	/// </summary>
+	public int SaveCredentials()
+	{
+		var credentials = Credentials();
+		credentials.Password = credentials.Password.EncryptString(true, true);
+		return new ClientContentDatabaseHandler().SaveJobCredentials(credentials).CredentialsId;
+	}
 
 	/// <summary>Creates (or overwrites) a database holding the content; returns its file.</summary>
 	public string CreateDatabase(string name, string content)

@@ -1,9 +1,7 @@
 using Newtonsoft.Json.Linq;
-using WelviNia.Context.Data;
 using WelviNia.Defs.Messasges.Data.Environment;
 using WelviNia.Messages.Client.Core;
 using WelviNia.Tests.Fixtures;
-using WelviNia.Tools.Encryption;
 using WelviNia.Web.Client;
 using Xunit;
 
@@ -22,9 +20,7 @@ public class EnvironmentActionsTests
 		_ = ApiStandIn.Shared;
 		using var sql = new SqlServerStandIn();
 		sql.CreateDatabase("sales", "rows");
-		var credentials = sql.Credentials();
-		credentials.Password = credentials.Password.EncryptString(true, true);
-		int id = new ClientContentDatabaseHandler().SaveJobCredentials(credentials).CredentialsId;
+		int id = sql.SaveCredentials();
 
 		var environment = Send(DataMessageType.RequestEnvironment, new ResponseEnvironmentDataInfo { CredentialsId = id, IncludeDatabases = true });
 		var databases = environment["SqlServersInfo"][sql.Server].Select(d => (string)d["Name"]).ToList();

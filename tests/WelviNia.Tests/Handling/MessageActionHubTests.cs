@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Newtonsoft.Json.Linq;
-using WelviNia.Context.Data;
 using WelviNia.Defs.AccountContent;
 using WelviNia.Defs.Messasges.Data.Common;
 using WelviNia.Defs.Messasges.Data.Environment;
@@ -13,7 +12,6 @@ using WelviNia.Service.Handling.Messages;
 using WelviNia.Service.Job;
 using WelviNia.Service.Scheduler;
 using WelviNia.Tests.Fixtures;
-using WelviNia.Tools.Encryption;
 using Xunit;
 
 namespace WelviNia.Tests.Handling;
@@ -38,33 +36,20 @@ public class MessageActionHubTests
 		var key = ServiceHost.Register("hub-command-tests");
 		using var sql = new SqlServerStandIn();
 		sql.CreateDatabase("sales", "rows");
-		var credentials = sql.Credentials();
-		credentials.Password = credentials.Password.EncryptString(true, true);
-		int id = new ClientContentDatabaseHandler().SaveJobCredentials(credentials).CredentialsId;
+		int id = sql.SaveCredentials();
 		using var host = new ServiceHost();
 		var api = host.Api;
-		Assert.True(Until(() => api.Agent(key).GetProperty("hubConnected").GetBoolean()), "the service did not connect to the hub");
+		Wait.For(() => api.Agent(key).GetProperty("hubConnected").GetBoolean(), "the service did not connect to the hub", 30);
 
 		long messageId = api.QueueCommand(key, DataMessageType.RequestEnvironment,
 			new ResponseEnvironmentDataInfo { CredentialsId = id, IncludeDatabases = true });
 		JsonElement result = default;
-		Assert.True(Until(() => api.Agent(key).GetProperty("results").EnumerateArray()
-			.Any(r => (result = r.GetProperty("message")).GetProperty("messageId").GetInt64() == messageId)), "no result came back");
+		Wait.For(() => api.Agent(key).GetProperty("results").EnumerateArray()
+			.Any(r => (result = r.GetProperty("message")).GetProperty("messageId").GetInt64() == messageId), "no result came back", 30);
 		var command = api.Agent(key).GetProperty("commands").EnumerateArray().Single(c => c.GetProperty("messageId").GetInt64() == messageId);
 		Assert.NotEqual(JsonValueKind.Null, command.GetProperty("connectionId").ValueKind);
 		var environment = JObject.Parse(result.GetProperty("data").GetString());
 		Assert.Contains("sales", environment["SqlServersInfo"][sql.Server].Select(d => (string)d["Name"]));
-	}
-
-	static bool Until(Func<bool> condition)
-	{
-		var deadline = DateTime.UtcNow.AddSeconds(30);
-		while (!condition())
-		{
-			if (DateTime.UtcNow > deadline) return false;
-			Thread.Sleep(200);
-		}
-		return true;
 	}
 
 	[Fact]

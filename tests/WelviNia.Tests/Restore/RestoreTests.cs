@@ -66,7 +66,7 @@ public sealed class RestoreTests : IDisposable
 		localJobId = (int)new JobDatabaseHandler().SaveJobInfo(0, serverJobId, job);
 		var backupId = BackupsContentHandler.SaveBackup(clientKey, serverJobId, localJobId, (int)type);
 		new JobBusiness().RunJob(RunMode.Run, job, sql.Credentials(), localJobId, serverJobId, backupId, type, null, "runjob");
-		WaitFor(() => !JobActions.RunningJobs.Any(r => r.JobId == serverJobId));
+		Wait.For(() => !JobActions.RunningJobs.Any(r => r.JobId == serverJobId));
 		Thread.Sleep(1100); // archive names carry the second
 		return Objects(backupId).OrderBy(o => o.ObjectType).ToList();
 	}
@@ -84,19 +84,9 @@ public sealed class RestoreTests : IDisposable
 	void Restore(Job job, BackupDownload p) =>
 		new JobBusiness().BackupRestore(job, sql.Credentials(), p.ClientJobId, p.JobId, p.BackupId, p.BackupObjects);
 
-	static void WaitFor(Func<bool> done)
-	{
-		var until = DateTime.UtcNow.AddSeconds(60);
-		while (!done())
-		{
-			Assert.True(DateTime.UtcNow < until, "timed out");
-			Thread.Sleep(50);
-		}
-	}
-
 	// Restoring ends with every object at 100 and its downloaded archive removed.
 	void WaitForRestore(params BackupObjects[] objects) =>
-		WaitFor(() => objects.All(o => Process(o) is { } p && (p.EndsWith(" p3suc") || p.StartsWith("Error:")))
+		Wait.For(() => objects.All(o => Process(o) is { } p && (p.EndsWith(" p3suc") || p.StartsWith("Error:")))
 			&& (!Directory.Exists(Downloads) || Directory.GetFiles(Downloads).Length == 0));
 
 	string DatabaseFile => Path.Combine(sql.DataFolder, "Data", "Sales.mdf");
@@ -165,7 +155,7 @@ public sealed class RestoreTests : IDisposable
 
 		var p = Payload([.. objects]);
 		new JobBusiness().BackupDownlod(job, sql.Credentials(), p.ClientJobId, p.JobId, p.BackupId, p.BackupObjects);
-		WaitFor(() => objects.All(o => Process(o)?.EndsWith(" p4suc") == true));
+		Wait.For(() => objects.All(o => Process(o)?.EndsWith(" p4suc") == true));
 
 		foreach (var o in objects)
 		{
@@ -188,11 +178,11 @@ public sealed class RestoreTests : IDisposable
 
 		new JobBusiness().BackupDownlodStorage(o.ObjectId, userId, clientKey, [o]);
 		var local = Path.Combine(work, "WelviNiaStorage", Path.GetFileName(o.SFiles));
-		WaitFor(() => Process(o) == local + " p4suc");
+		Wait.For(() => Process(o) == local + " p4suc");
 		Assert.Equal(File.ReadAllBytes(Path.Combine(ftp.Root, o.SFiles)), File.ReadAllBytes(local));
 
 		new JobBusiness().BackupDeleteStorage(o.ObjectId, userId, clientKey, [o]);
-		WaitFor(() => Recorded(o) == null);
+		Wait.For(() => Recorded(o) == null);
 		Assert.False(File.Exists(Path.Combine(ftp.Root, o.SFiles)));
 		Assert.NotNull(Recorded(objects[1]));
 	}
