@@ -16,7 +16,7 @@ internal static class Program
         GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
         GC.Collect();
         AppContext.SetSwitch("Switch.Microsoft.Data.SqlClient.SuppressInsecureTLSWarning", true);
-        AppContext.SetSwitch("Switch.Microsoft.Data.SqlClient.TrustServerCertificate", true);
+        AppContext.SetSwitch("Switch.Microsoft.Data.SqlClient.TrustServerCertificate", false);
 
         AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
@@ -32,6 +32,8 @@ internal static class Program
                         {
                             WindowStyle = ProcessWindowStyle.Hidden,
                             Verb = "runas",
+                            // The "runas" verb elevates only through the Windows shell.
+                            UseShellExecute = OperatingSystem.IsWindows(),
                             Arguments = string.Format(
                                 "/c sc.exe create \"{0}\" binPath= \"{1}\" DisplayName= \"{2}\"  start= auto & sc.exe description \"{0}\" \"{3}\" & sc.exe failure \"{0}\" reset= 86400 actions= restart/90000/restart/90000/restart/90000 & net.exe start \"{0}\" ",
                                 new object[]
@@ -51,6 +53,7 @@ internal static class Program
                         {
                             WindowStyle = ProcessWindowStyle.Hidden,
                             Verb = "runas",
+                            UseShellExecute = OperatingSystem.IsWindows(),
                             Arguments = string.Format("/c   net.exe stop \"{0}\" & sc.exe delete \"{0}\"",
                                 EnvironmentInfoBase.NtServiceName)
                         };

@@ -353,6 +353,8 @@ sealed class Session(TcpClient client, Store store, string user, string password
         bool rpc = parameters != null;
         prm = parameters ?? new(StringComparer.OrdinalIgnoreCase);
         w = new Tds();
+        // T-SQL needs no ";" between statements: a line that begins with a statement's first word begins a new one.
+        sql = Regex.Replace(sql, @"\n(?=\s*(?:select|exec|backup|restore|create)\s)", ";", RegexOptions.IgnoreCase);
         var statements = Split(sql, ';').Where(s => s.Length > 0 && !s.StartsWith("--")).ToList();
         try
         {

@@ -269,9 +269,9 @@ public class BackupsContentHandler
     {
         using var api = CreateApi();
             // The "o" format sends the time in round-trip ISO 8601 form, including the Kind
-            // information.
+            // information; escaped, so an offset's "+" is not read as a space.
             return api.GetAsync<JsonElement>(
-            $"api/backups/objects/stale/{JobId}/{ClientKey}?backupTime={BackupTime:o}&destinationId={DestinationId}&destinationType={DestinationType}")
+            $"api/backups/objects/stale/{JobId}/{ClientKey}?backupTime={Uri.EscapeDataString(BackupTime.ToString("o"))}&destinationId={DestinationId}&destinationType={DestinationType}")
             .GetAwaiter().GetResult();
     }
 

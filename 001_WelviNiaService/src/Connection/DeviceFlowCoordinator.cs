@@ -127,8 +127,8 @@ namespace WelviNia.Service.Connection
             catch (OperationCanceledException)
             {
                 // Cancellation resets only a "pending" status, so a final state set by another
-                // path is kept.
-                lock (_lock) { if (_status == "pending") _status = "idle"; }
+                // path is kept, and only while this loop's flow is the current one.
+                lock (_lock) { if (_status == "pending" && _cts?.Token == ct) _status = "idle"; }
             }
             catch (Exception ex)
             {

@@ -58,10 +58,10 @@ namespace WelviNia.Service.Connection
                     }
 
                     // ClientKey is set only when the API returned data, so an empty or failed
-                    // fetch sends and confirms nothing.
-                    if (messages.ClientKey != null)
+                    // fetch sends and confirms nothing. The results are sent here, before the
+                    // confirm, and a failed send confirms nothing, so the messages come again.
+                    if (messages.ClientKey != null && Sender.OnSend(messages.ClientKey, messages.Messages.ToArray()))
                     {
-                        new Sender(ServiceContext, messages.Messages.ToArray());
 
                         // Confirm consumed messages to API
                         var ids = messages.Messages

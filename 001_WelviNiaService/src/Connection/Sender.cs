@@ -90,21 +90,23 @@ public class Sender
     }
 
     /// <summary>
-    /// Batch form of OnSend. It follows the same rule: one request, and any failure is logged but
-    /// not rethrown.
+    /// Batch form of OnSend: one request, and any failure is logged but not rethrown. It returns
+    /// whether the batch was sent, so a caller can confirm the messages only then.
     /// </summary>
-    public void OnSend(string clientKey, IMessage[] messages)
+    public static bool OnSend(string clientKey, IMessage[] messages)
     {
         try
         {
             using var api = Web.Client.ApiClientFactory.Create();
             api.SendMessagesAsync(clientKey, messages).GetAwaiter().GetResult();
             Exceptions.WriteErrorToEventLog($"Sender.OnSendBatch: sent {messages.Length} msgs for {clientKey}");
+            return true;
         }
         catch (Exception e)
         {
             Exceptions.WriteErrorToEventLog("Sender.OnSendBatch FAILED: " + e.Message);
             ExceptionExt.LogError(clientKey, "OnSendMessages", e);
+            return false;
         }
     }
 }

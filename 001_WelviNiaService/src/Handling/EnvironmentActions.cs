@@ -243,8 +243,9 @@ namespace WelviNia.Service.Handling
                 {
                     using HttpClient dlClient = new HttpClient();
                     Stream stream = await dlClient.GetStreamAsync(downloadUrl);
-                    using FileStream fileStream = new FileStream(tempPath, FileMode.Create);
-                    await stream.CopyToAsync(fileStream);
+                    // The file is closed before the installer starts.
+                    using (FileStream fileStream = new FileStream(tempPath, FileMode.Create))
+                        await stream.CopyToAsync(fileStream);
                     OnDownloadComplete(null, null);
                 }
                 catch (Exception ex)

@@ -1163,10 +1163,10 @@ public class JobBusiness
                      "MaintenanceStarted");
                   AddRemoveRunningJobList(RunningJobInfo, true);
 
-                  // Line breaks are turned into ";" so the whole script runs as one batch. The
-                  // timeout is 43200 s, which is 12 hours.
+                  // The whole script runs as one batch, as written. The timeout is 43200 s,
+                  // which is 12 hours.
                   using (var comm = SqlServerHelper.CreateSqlCommand(jobCredentialsInfo,
-                            jobinfo.MaintenanceScripts.Replace(Environment.NewLine, ";"), string.Empty, 43200))
+                            jobinfo.MaintenanceScripts, string.Empty, 43200))
                   {
                      try
                      {
@@ -1426,6 +1426,8 @@ public class JobBusiness
                                        "DatabaseEngineInit");
                                  }
 
+                                 // A database whose backup failed may have no .bak; the next database goes on.
+                                 if (!File.Exists(sqlBackupFileName)) continue;
                                  var bakfileinfo = new FileInfo(sqlBackupFileName);
                                  // ArchiveSize holds the size of the uncompressed .bak, not the
                                  // size of the archive.
@@ -1465,11 +1467,11 @@ public class JobBusiness
                            if (CancelJobList.Contains(BackupId)) return;
 
                            Thread.CurrentThread.Priority = jThreadPriority;
-                           // Uses index i to pair the i-th successful BakList entry with
-                           // ZipList[i]. This relies on ZipList holding the database entries in
-                           // the same order as the successful .bak files.
+                           // i is the entry's index in BakList, which pairs it with ZipList[i]:
+                           // both lists get one entry per database, in the same order.
                            foreach (var item in BakList.Where(m => m.error == 0))
                            {
+                              i = BakList.IndexOf(item);
                               var zipfileinfo = new FileInfo(ZipList[i].container);
                               var zipper = new SevenZipCompressor();
                               object[] progressarray = new object[5];
@@ -1522,7 +1524,6 @@ public class JobBusiness
                                     }), (int)Enums.BackupLogSeverty.Info, "ArchiveEngineSQLComp");
                               ZipList[i].CompressedSize = zipfileinfo.Length;
                               asize += zipfileinfo.Length;
-                              i++;
                            }
                         }
                         catch (Exception ex)

@@ -135,7 +135,9 @@ namespace WelviNia.Service.Scheduler
             {
                 var listProduct = new JobDatabaseHandler().ListJobInfo();
 
+                // A failing item is logged and the items after it are still scheduled.
                 foreach (var item in listProduct)
+                try
                 {
                     IJobDetail job = JobBuilder.Create<BackupJobs>()
                         .WithIdentity(string.Format("JOB={0}", item.JobId), "SQL_BACKUP")
@@ -228,10 +230,13 @@ namespace WelviNia.Service.Scheduler
                         SyncNextRunToApi(triggerfull, item);
                     }
                 }
+                catch (Exception ex)
+                {
+                    Exceptions.WriteErrorToEventLog(ex.Message + "28eventlog");
+                }
             }
             catch (Exception ex)
             {
-                // A single failing item aborts scheduling of every item after it.
                 Exceptions.WriteErrorToEventLog(ex.Message + "28eventlog");
             }
         }

@@ -188,11 +188,23 @@ public sealed class BackupRunTests : IDisposable
 	}
 
 	[Fact]
+	public void ADatabaseThatFailsLeavesTheNextOneBackedUpUnderItsOwnName()
+	{
+		var job = NewJob("Local");
+		(job.Databases, job.Sources) = ("[\"Gone\", \"Sales\"]", "[]");
+		var (_, backupId) = Run(job, SqlBackupType.Full);
+
+		Assert.Single(FolderFiles, f => f.StartsWith("sales_"));
+		Assert.DoesNotContain(FolderFiles, f => f.StartsWith("gone_"));
+		Assert.Contains(Items("logs", backupId), l => l.GetProperty("severity").GetInt32() == (int)BackupLogSeverty.Critical);
+	}
+
+	[Fact]
 	public void MaintenanceJobRunsItsScript()
 	{
 		var job = NewJob("Local");
 		job.JobType = 1;
-		job.MaintenanceScripts = "CREATE DATABASE [Reports]" + Environment.NewLine + "BACKUP DATABASE [Sales] TO DISK = N'" + Path.Combine(work, "maint.bak") + "' WITH COPY_ONLY";
+		job.MaintenanceScripts = "CREATE DATABASE [Reports]" + Environment.NewLine + "BACKUP DATABASE [Sales]" + Environment.NewLine + "TO DISK = N'" + Path.Combine(work, "maint.bak") + "' WITH COPY_ONLY";
 		var (_, backupId) = Run(job, SqlBackupType.None);
 
 		Assert.True(File.Exists(Path.Combine(sql.DataFolder, "Data", "Reports.mdf")));

@@ -74,4 +74,24 @@ public class JobActionsTests
 			new TaskScheduler(context).Stop();
 		}
 	}
+
+	[Fact]
+	public async Task AStoredJobThatCannotBeScheduledLeavesTheNextScheduledAtStart()
+	{
+		var jobs = new JobDatabaseHandler();
+		jobs.SaveJobInfo(0, 91, new Job { JobName = "broken", ScheduleConfig = true, ScheduleType = "Hourly", BackupStart = "not a date", ClientKey = Key });
+		long daily = jobs.SaveJobInfo(0, 92, new Job { JobName = "daily", ScheduleConfig = true, ScheduleType = "Daily", RepeatDayHour = "90", ClientKey = Key });
+		var context = new ServiceContext(new WelviNiaService(), new ComputerInfo { ClientKey = Key });
+		new TaskScheduler(context).Start();
+		try
+		{
+			Assert.True(await context.Scheduler.CheckExists(new JobKey($"JOB={daily}", "SQL_BACKUP")));
+		}
+		finally
+		{
+			new TaskScheduler(context).Stop();
+			jobs.DeleteJobInfo(91);
+			jobs.DeleteJobInfo(92);
+		}
+	}
 }

@@ -48,6 +48,10 @@ public class PipeDeviceFlowTests
 		Assert.True(PipeChannels.GetComputerIdentificator().IsUnregistered);
 
 		PipeChannels.StartDeviceFlow("again");
+		// Starting over cancels the earlier poll loop, which leaves the new flow pending.
+		PipeChannels.StartDeviceFlow("again");
+		Thread.Sleep(500);
+		Assert.Equal("pending", PipeChannels.GetDeviceFlowStatus().Status);
 		PipeChannels.CancelDeviceFlow();
 		Assert.Equal("idle", PipeChannels.GetDeviceFlowStatus().Status);
 	}
