@@ -131,11 +131,11 @@ namespace WelviNia.Web.Client
 
         /// <summary>
         /// backupTime uses the round-trip "O" format, which keeps fractional seconds and the Kind's
-        /// offset marker.
+        /// offset marker; it is escaped, so an offset's "+" is not read as a space.
         /// </summary>
         public Task<JsonElement?> GetBackupObjectsForDeleteAsync(long jobId, string clientKey,
             DateTime backupTime, long destinationId, int destinationType)
-            => GetAsync<JsonElement?>($"/api/backups/objects/stale/{jobId}?backupTime={backupTime:O}&destinationId={destinationId}&destinationType={destinationType}");
+            => GetAsync<JsonElement?>($"/api/backups/objects/stale/{jobId}?backupTime={Uri.EscapeDataString(backupTime.ToString("O"))}&destinationId={destinationId}&destinationType={destinationType}");
 
         public Task<bool> GetBackupIsInProgressAsync(long jobId, string clientKey)
             => GetAsync<bool>($"/api/backups/{jobId}/running");
