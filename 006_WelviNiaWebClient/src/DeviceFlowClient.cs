@@ -86,6 +86,8 @@ public class TokenData
 	public string Language { get; set; } = string.Empty;
 	public string WorkingDir { get; set; } = string.Empty;
 	public string AccountName { get; set; } = string.Empty;
+	public long ClientId { get; set; }
+	public string ClientVersion { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Both flags decode the JWT on every read. IsExpiringSoon is true within 5 minutes of expiry.

@@ -96,7 +96,7 @@ namespace WelviNia.Service.Connection
                         if (requestTag != reply)
                         {
 
-                            if(reply.IndexOf("AggressiveCycle")>0)
+                            if(reply.IndexOf("AggressiveCycle")>=0)
                             {
                                 // A value of 20 gives four 5 second passes (20, 15, 10, 5) before
                                 // the loop falls back to 20 second waits.

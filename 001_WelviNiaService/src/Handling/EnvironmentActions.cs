@@ -95,6 +95,7 @@ namespace WelviNia.Service.Handling
             catch (Exception e)
             {
                 Exceptions.WriteErrorToEventLog($"ChangeAgentConfiguration error: {e.Message}");
+                return new DataActionResult { MessageType = message.MessageType, IsSuccess = false, Error = e };
             }
 
             return new DataActionResult
@@ -312,7 +313,7 @@ namespace WelviNia.Service.Handling
                         dataActionResult.Error = new InvalidOperationException(
                             LocalStrings.W_WorkingDirectoryUserNameError);
                         dataActionResult.IsSuccess = false;
-                        requestedWorkDir = null;
+                        workingDirectory = null;
                     }
                 }
                 else

@@ -1655,6 +1655,9 @@ public class JobBusiness
                               JsonConvert.SerializeObject(new[] { ex.Message }), (int)Enums.BackupLogSeverty.Critical,
                               "ArchiveEngineFolder");
                         }
+
+                        // The pool thread goes back to Normal, so later work on it does not inherit the job's priority.
+                        Thread.CurrentThread.Priority = ThreadPriority.Normal;
                      }; //SqlZip counter 
                      backgroundWorker5.RunWorkerCompleted += (sender5, args5) =>
                      {
@@ -1815,10 +1818,10 @@ public class JobBusiness
                                                          });
                                                       // DoCreateFolder makes sure the remote folder exists
                                                       // and moves into it. An existing remote file is
-                                                      // overwritten.
+                                                      // overwritten; the upload reports its progress.
                                                       ftpClient.UploadFile(zipfileinfo.FullName,
                                                          CombineUri(DoCreateFolder(ftpconnectiondata.RemoteFolder, ftpClient), zipfileinfo.Name),
-                                                         FtpRemoteExists.Overwrite);
+                                                         FtpRemoteExists.Overwrite, false, FtpVerify.None, p => ((IProgress<double>)ftpprogress).Report(p.Progress));
                                                       ObjList.Add(new ObjList
                                                       {
                                                          DestinationType = destinationinfodb.DestinationType,

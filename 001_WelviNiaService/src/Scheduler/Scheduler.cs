@@ -484,7 +484,7 @@ namespace WelviNia.Service.Scheduler
                     }
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { Exceptions.WriteErrorToEventLog(ex.Message); }
         }
 
         public void Stop()
@@ -497,12 +497,11 @@ namespace WelviNia.Service.Scheduler
 
                     if (scheduler != null && scheduler.IsStarted)
                     {
-                        // Stop scheduler
-                        scheduler.Shutdown(true);
-                        // This only clears the local variable. ServiceContext.Scheduler keeps the
-                        // shut-down instance, which Start later replaces because IsStarted is
-                        // checked.
-                        scheduler = null;
+                        // Stop scheduler, waiting until it is shut down
+                        scheduler.Shutdown(true).Wait();
+                        // A shut-down scheduler still reports IsStarted, so it is taken out of the
+                        // context; Start then makes a new one.
+                        ServiceContext.Scheduler = null;
                     }
                 }
             }

@@ -23,7 +23,7 @@ namespace WelviNia.Service.Storage
 
         /// <summary>
         /// Null arguments keep the stored value, so callers can update a subset of fields. IsActive
-        /// is a plain bool and always overwrites.
+        /// and ClientId are plain values and always overwrite.
         /// </summary>
         public static ComputerInfo SaveSettings(string AccountName, string AccessToken, long ClientId, string ClientKey, string ClientName, string ClientVersion, bool isActive, string workingDir = null, string? Language = null)
         {
@@ -43,6 +43,8 @@ namespace WelviNia.Service.Storage
             td.Language = Language ?? td.Language;
             td.IsActive = isActive;
             td.AccountName = AccountName ?? td.AccountName;
+            td.ClientId = ClientId;
+            td.ClientVersion = ClientVersion ?? td.ClientVersion;
 
             TokenStorage.Save(td);
             return ToComputerInfo(td);
@@ -96,7 +98,9 @@ namespace WelviNia.Service.Storage
                 WorkingDir = td.WorkingDir,
                 Language = td.Language,
                 IsActive = td.IsActive,
-                AccountName = td.AccountName
+                AccountName = td.AccountName,
+                ClientId = td.ClientId,
+                ClientVersion = td.ClientVersion
             };
         }
 
