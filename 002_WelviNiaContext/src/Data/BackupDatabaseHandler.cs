@@ -22,7 +22,7 @@ namespace WelviNia.Context.Data
 
         /// <summary>
         /// Returns the id of the row matching destination, object type, name and destination type,
-        /// or null when none matches or the query fails.
+        /// or null when none matches; a failed query is logged and rethrown.
         /// </summary>
         private long? GetObjectBackupResultId(long DestinationId, int objectType, string objectName, int destinationType, DbConnection connection, TransactionHandler transaction = null)
         {
@@ -71,9 +71,9 @@ namespace WelviNia.Context.Data
                 }
                 catch (Exception exc)
                 {
-                    // Errors are logged and swallowed, so a failed lookup looks like "not found"
-                    // and the caller will insert.
+                    // Rethrown, so the caller does not take a failed lookup for "not found" and insert.
                     ExceptionExt.LogError("", "GetObjectBackupResultId", exc);
+                    throw;
                 }
 
                 return id;
@@ -154,8 +154,8 @@ namespace WelviNia.Context.Data
                             { Value = DateTime.UtcNow }
                         });
 
-                        // Only the insert returns a row, via last_insert_rowid, so after an update
-                        // id stays 0.
+                        // Only the insert returns a row, via last_insert_rowid; after an update id
+                        // is the updated row's.
                         using (DbDataReader reader = command.ExecuteReader())
                         {
                             if (reader.Read())
@@ -163,6 +163,10 @@ namespace WelviNia.Context.Data
                                 // The 64-bit rowid is narrowed to int; ids above int.MaxValue
                                 // would not fit.
                                 id = (int)reader.GetInt64(0);
+                            }
+                            else
+                            {
+                                id = (int)backupObjectId.Value;
                             }
                         }
                     }

@@ -19,7 +19,7 @@ namespace WelviNia.Context.Data
 
         private volatile string _databasePath;
 
-        private object _connectionLock = new object();
+        private static readonly object _connectionLock = new object();
 
         public const string DatabaseFolder = "Db";
 
@@ -132,14 +132,11 @@ namespace WelviNia.Context.Data
         }
 
         /// <summary>
-        /// Replaces both lock objects on every call, so concurrent callers may lock different
-        /// objects and the file-creation check is not serialized between them.
+        /// The file-creation check runs under one lock shared by all instances, as each handler
+        /// builds its own instance.
         /// </summary>
         public DbConnection CreateDbConnection()
         {
-            _syncRoot = new object();
-            _connectionLock = new object();
-
             return CreateDbConnectionEx();
         }
 
@@ -191,7 +188,7 @@ namespace WelviNia.Context.Data
 
                 connection = SQLiteFactory.Instance.CreateConnection();
 
-                // Adds another empty handler to the factory's Log event on every call.
+                // The same cached empty handler each call; SQLiteLog keeps one copy of it.
                 SQLiteFactory.Instance.Log += (sender, args) => { };
 
                 connection.ConnectionString = connectionString;
@@ -304,7 +301,7 @@ namespace WelviNia.Context.Data
 
         protected void SetPragma(DbConnection connection, string name, string value)
         {
-            DbCommand command = connection.CreateCommand();
+            using DbCommand command = connection.CreateCommand();
 
             command.CommandText = String.IsNullOrEmpty(value) ? String.Format("PRAGMA {0};", name) : String.Format("PRAGMA {0}={1};", name, value);
 

@@ -45,8 +45,8 @@ namespace WelviNia.Context.Data
         }
 
         /// <summary>
-        /// Looks up a destination by exact name. Returns null when no row matches. If an exception
-        /// is logged, the result is an empty object rather than null.
+        /// Looks up a destination by exact name. Returns null when no row matches. An exception is
+        /// logged and rethrown.
         /// </summary>
         private DestinationShortDataInfo GetDestinationShortInfoExt(string destinationName, DbConnection connection)
         {
@@ -89,9 +89,9 @@ namespace WelviNia.Context.Data
             }
             catch (Exception ex)
             {
-                // The exception is logged and not rethrown, so callers get the value of result as
-                // it stood when the error occurred.
+                // Rethrown, so SaveDestination does not take a failed lookup for a new name.
                 ExceptionExt.LogError("", nameof(GetDestinationShortInfoExt), ex);
+                throw;
             }
 
             return result;
@@ -242,14 +242,14 @@ namespace WelviNia.Context.Data
                 catch(Exception ex)
                 {
                     ExceptionExt.LogError("", nameof(DeleteDestination), ex);
+                    throw;
                 }
             }
             // The event is raised after the transaction is disposed, so listeners only see the
             // change after it has been committed.
             var handler= DatabaseHandler.Handler;
-            // If the row never existed, destinationInfo is null and no event is raised. If an
-            // exception occurs before the load, destinationInfo is still the empty object, so an
-            // event is raised with empty data.
+            // If the row never existed, destinationInfo is null and no event is raised. A failed
+            // delete is rethrown above, so no event follows it.
             if (handler != null && destinationInfo != null)
             {
                 handler.RaiseDestinationChanged(destinationInfo, EntityAction.Deleted);
@@ -457,10 +457,11 @@ namespace WelviNia.Context.Data
             catch (Exception ex)
             {
                 ExceptionExt.LogError("", nameof(SaveDestination), ex);
+                throw;
             }
 
-            // The same instance that was passed in is returned, with its DestinationId set. On a
-            // logged error the id may be left unset.
+            // The same instance that was passed in is returned, with its DestinationId set. A
+            // failed insert or update is logged and rethrown.
             return info;
         }
 

@@ -301,8 +301,8 @@ namespace WelviNia.Context.Data
         }
         /// <summary>
         /// Upsert for a job. A positive jobId is checked first, then a positive ClientJobId. The
-        /// update is keyed on JobId when jobId &gt; 0, and on ClientJobId otherwise. Returns the
-        /// new rowid on insert, or jobId on update.
+        /// update is keyed on JobId when a row has jobId, and on ClientJobId otherwise. Returns the
+        /// new rowid on insert, jobId on an update by JobId, or 0 on one by ClientJobId.
         /// </summary>
         internal long SaveJobInfo(long jobId, long ClientJobId, Job info, DbConnection connection, TransactionHandler transaction = null)
         {
@@ -322,6 +322,9 @@ namespace WelviNia.Context.Data
 
             if (!exists && ClientJobId > 0)
             {
+                // No row has jobId, so the save goes on as one without it: keyed on ClientJobId,
+                // and the caller reads the row's JobId.
+                jobId = result = 0;
                 var _temp2 = GetJobInfoExt(ClientJobId);
                 exists = (_temp2 != null) ? true : false;
 
@@ -379,6 +382,7 @@ namespace WelviNia.Context.Data
             catch (Exception ex)
             {
                 ExceptionExt.LogError("", nameof(SaveJobInfo), ex);
+                throw;
             }
 
             return result;
@@ -389,7 +393,7 @@ namespace WelviNia.Context.Data
 
 
         /// <summary>
-        /// Always returns the jobId it was given, even if the delete failed or removed nothing.
+        /// Returns the jobId it was given, even if the delete removed nothing; a failed delete throws.
         /// </summary>
         public int DeleteJobInfo(int jobId)
         {
@@ -438,6 +442,7 @@ namespace WelviNia.Context.Data
             catch (Exception ex)
             {
                 ExceptionExt.LogError("", nameof(DeleteJobInfo), ex);
+                throw;
             }
         }
 

@@ -106,6 +106,7 @@ namespace WelviNia.Context.Data
                     {
                         Rollback();
                         ExceptionExt.LogError("", "BeginFake", e);
+                        throw;
                     }
                 }
             }

@@ -49,6 +49,10 @@ public class ContextStoreTests
 		Assert.Equal(("renamed", false, 3), (row.JobName, row.IsScheduled, row.JobCredentialsId));
 		Assert.Empty(jobs.ListJobInfo());
 
+		// A JobId with no row saves to the row found by ClientJobId.
+		jobs.SaveJobInfo(id + 1, 42, new Job { JobName = "moved" });
+		Assert.Equal("moved", jobs.GetJobInfo((int)id).JobName);
+
 		// Deleting by ClientJobId also removes the job's backup objects.
 		new BackupDatabaseHandler().SaveBackupObjects(1, "master", 1, 1, true, 1, "master.7z", 42);
 		jobs.DeleteJobInfo(42);
@@ -85,6 +89,8 @@ public class ContextStoreTests
 
 		// The name is the upsert key: saving it again updates the same row.
 		Assert.Equal(id, destinations.SaveDestination(new DestinationDataInfo { DestinationName = "ftp", DestinationType = 1, DestinationSettings = "{}" }).DestinationId);
+		// A failed update (no settings) throws instead of returning the object as if saved.
+		Assert.Throws<SQLiteException>(() => destinations.SaveDestination(new DestinationDataInfo { DestinationName = "ftp", DestinationType = 3 }));
 		var byName = destinations.GetDestinationInfo("ftp");
 		Assert.Equal((id, (short)1, "{}"), (byName.DestinationId, byName.DestinationType, byName.DestinationSettings));
 		Assert.Equal("ftp", destinations.GetDestinationInfo((long)id).DestinationName);
@@ -93,6 +99,21 @@ public class ContextStoreTests
 		destinations.DeleteDestination(id);
 		Assert.Null(destinations.GetDestinationInfo("ftp"));
 		Assert.Null(destinations.GetDestinationShortInfo(id));
+	}
+
+	[Fact]
+	public void ConcurrentFirstConnectionsCreateTheDatabaseOnce()
+	{
+		for (int round = 0; round < 10; round++)
+		{
+			FreshDatabase();
+			var start = new Barrier(8);
+			Task.WaitAll(Enumerable.Range(0, 8).Select(_ => Task.Factory.StartNew(() =>
+			{
+				start.SignalAndWait();
+				new ContextDatabaseHandler().CreateDbConnection().Dispose();
+			}, TaskCreationOptions.LongRunning)).ToArray());
+		}
 	}
 
 	[Fact]
@@ -109,8 +130,9 @@ public class ContextStoreTests
 		Assert.Equal(second, Assert.Single(backups.ListBackupLogs()).BackupKey);
 
 		// The same object on the same destination is updated with the newer backup, not added twice.
-		Assert.True(backups.SaveBackupObjects(7, "master", 1, 3, true, 2, "master.7z", 42) > 0);
-		Assert.Equal(0, backups.SaveBackupObjects(8, "master", 1, 3, true, 2, "master.7z", 42));
+		int objectId = backups.SaveBackupObjects(7, "master", 1, 3, true, 2, "master.7z", 42);
+		Assert.True(objectId > 0);
+		Assert.Equal(objectId, backups.SaveBackupObjects(8, "master", 1, 3, true, 2, "master.7z", 42));
 		Assert.Equal(8L, Scalar("select [BackupId] from [BackupObjects]"));
 		Assert.Equal(1L, Scalar("select count(*) from [BackupObjects]"));
 	}
