@@ -124,11 +124,11 @@ namespace WelviNia.Defs.Job
         }
 
         /// <summary>
-        /// Uses the enum's underlying value as the hash.
+        /// Hashes the one-letter code that Equals compares.
         /// </summary>
         public override int GetHashCode()
         {
-            return (byte)BackupType;
+            return ToChar();
         }
 
         public static string GetName(SqlBackupType backupType)
@@ -169,7 +169,7 @@ namespace WelviNia.Defs.Job
         }
 
         /// <summary>
-        /// Folder has no case here, so it falls through to 'u' like None.
+        /// Folder gives 'p', which the char constructor reads back; None and unlisted kinds give 'u'.
         /// </summary>
         public static char ToChar(SqlBackupType backupType)
         {
@@ -180,6 +180,7 @@ namespace WelviNia.Defs.Job
                 SqlBackupType.LogTran => 'l',
                 SqlBackupType.FullCopy => 'F',
                 SqlBackupType.LogTranCopy => 'L',
+                SqlBackupType.Folder => 'p',
                 _ => 'u'
             };
         }

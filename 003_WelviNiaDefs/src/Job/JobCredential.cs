@@ -52,7 +52,7 @@ namespace WelviNia.Defs.Job
         /// </summary>
         public object Clone()
         {
-            return new JobCredentialsInfo() { IntegratedSecurity = this.IntegratedSecurity, Password = this.Password, Server = this.Server, Timeout = this.Timeout, UserName = this.UserName };
+            return new JobCredentialsInfo() { IntegratedSecurity = this.IntegratedSecurity, Password = this.Password, Server = this.Server, CredentialsId = this.CredentialsId, Timeout = this.Timeout, UserName = this.UserName };
         }
 
         /// <summary>
@@ -61,8 +61,8 @@ namespace WelviNia.Defs.Job
         /// </summary>
         public static string CreateConnectionString(JobCredentialsInfo connectionInfo, string initialDatabase, bool asynchronousProcessing = true)
         {
-            // This writes to the caller's object, so the caller sees Timeout as 10 after the call.
-            connectionInfo.Timeout = 10;
+            // A caller that gives no timeout gets 10 seconds, written to its object; a given one stays.
+            connectionInfo.Timeout ??= 10;
 
             bool usesSqlLogin = connectionInfo.IntegratedSecurity && !string.IsNullOrEmpty(connectionInfo.UserName) && !string.IsNullOrEmpty(connectionInfo.Password);
             var connectionString = new SqlConnectionStringBuilder()

@@ -94,9 +94,9 @@ public static class SqlEnvironment
         string fileName;
         try
         {
-            // Only the name of a fresh temp file is borrowed. The file itself stays in the temp
-            // folder, and the test file is written under the given path.
-            fileName = Path.GetFileName(Path.GetTempFileName());
+            // Only a random file name is taken; no file is created for it, and the test file is
+            // written under the given path.
+            fileName = Path.GetFileName(Path.GetRandomFileName());
         }
         catch (Exception)
         {
@@ -190,8 +190,7 @@ public static class SqlEnvironment
                     return result;
                 connectionInfo.Server = server;
                 Dictionary<string, NameValueCollection> d = GetDatabases(connectionInfo, properties, checkCancel);
-                // Add throws on a duplicate key. An instance listed under both registry views
-                // would appear twice in GetSqlServers.
+                // GetSqlServers lists each instance once, so Add meets no duplicate key.
                 result.Add(server, d);
             }
         }
@@ -205,8 +204,8 @@ public static class SqlEnvironment
     /// <returns>Bulunan sunucuların sıralanmamış listesi.</returns>
     public static List<string> GetSqlServers()
     {
-        // Reads the native view first and then, on 64-bit systems, the 32-bit view. The list can
-        // therefore hold the same instance twice and is not sorted.
+        // Reads the native view first and then, on 64-bit systems, the 32-bit view. An instance
+        // listed in both views is kept once; the list is not sorted.
         List<string> result = new List<string>();
         using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, GetCurrentRegistryView()))
         {
@@ -235,7 +234,7 @@ public static class SqlEnvironment
                 }
             }
         }
-        return result;
+        return result.Distinct().ToList();
     }
 
     /// <summary>

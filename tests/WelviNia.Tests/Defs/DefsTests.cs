@@ -1,3 +1,4 @@
+using Microsoft.Data.SqlClient;
 using WelviNia.Defs.Communication;
 using WelviNia.Defs.Job;
 using Xunit;
@@ -13,15 +14,24 @@ public class DefsTests
 	[InlineData(2, false, SqlBackupType.Diff, 'd')]
 	[InlineData(3, true, SqlBackupType.LogTranCopy, 'L')]
 	[InlineData(3, false, SqlBackupType.LogTran, 'l')]
-	[InlineData(4, false, SqlBackupType.Folder, 'u')]
+	[InlineData(4, false, SqlBackupType.Folder, 'p')]
 	[InlineData(9, false, SqlBackupType.None, 'u')]
 	public void ObjectTypeAndCopyFlagMapToTheBackupKindAndLetter(byte objectType, bool copyOnly, SqlBackupType kind, char letter)
 	{
 		var type = new DbSqlBackupType(objectType, copyOnly);
 		Assert.Equal(kind, type.BackupType);
 		Assert.Equal(letter, type.ToChar());
-		if (letter != 'u')
+		Assert.Equal(kind, new DbSqlBackupType(letter).BackupType);
+		if (letter is not ('u' or 'p'))
 			Assert.Equal(objectType, type.ObjectType);
+	}
+
+	[Fact]
+	public void AGivenConnectTimeoutIsKept()
+	{
+		var info = new JobCredentialsInfo { Server = "db", Timeout = 5 };
+		Assert.Equal(5, new SqlConnectionStringBuilder(JobCredentialsInfo.CreateConnectionString(info, null)).ConnectTimeout);
+		Assert.Equal(5, info.Timeout);
 	}
 
 	[Theory]
