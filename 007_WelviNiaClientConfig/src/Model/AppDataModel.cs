@@ -144,12 +144,16 @@ namespace WelviNia.ClientConfig.Model
     if (mComputerInfo == null)
     {
         mInstance.Status = RegistrationStatus.Unregistered;
+        mInstance.StatusDescription = "";
         return;
     }
     mInstance.Identificator = mComputerInfo;
     // An unregistered identifier has no registration to refresh, so the refresh step is skipped.
     if (mComputerInfo.IsUnregistered)
+    {
+        mInstance.StatusDescription = "";
         return;
+    }
     mInstance.RefreshAgentCommand.Execute(mComputerInfo);
    mInstance.StatusDescription = "";
 
@@ -230,9 +234,9 @@ namespace WelviNia.ClientConfig.Model
 
         /// <summary>
         /// Raises Status first, then fills StatusMainText on a pool thread. The main text is
-        /// written once from the short form, then replaced by the description form only if Status
+        /// written from the short form, then replaced by the description form, each only if Status
         /// still equals the value passed in. A later status change that has already run is
-        /// therefore not overwritten by a stale description.
+        /// therefore not overwritten by a stale text.
         /// </summary>
         internal void UpdateStatus(RegistrationStatus value)
         {
@@ -243,13 +247,16 @@ namespace WelviNia.ClientConfig.Model
                 {
                     var mConverter = _mainTextConverter;
 
-                    StatusMainText = mConverter.Convert(value, typeof(string), false, Thread.CurrentThread.CurrentCulture) as string;
+                    lock (_syncRoot)
+                        if (Status == value)
+                            StatusMainText = mConverter.Convert(value, typeof(string), false, Thread.CurrentThread.CurrentCulture) as string;
                     var mMainDescription = mConverter.Convert(value, typeof(string), true, Thread.CurrentThread.CurrentCulture) as string;
                     lock (_syncRoot)
                     {
 
                         // Compared under _syncRoot with the computed Status, so when the service
-                        // is offline the value passed in never matches and the short text stays.
+                        // is offline a value passed in other than NtServiceOffline never matches
+                        // and the text already shown stays.
                         if (Status != value)
                             return;
 
@@ -310,15 +317,15 @@ namespace WelviNia.ClientConfig.Model
 
         /// <summary>
         /// Setting this also overwrites ComputerName, AccountName and Status from the new value, so
-        /// the order of assignments after it matters. The setter dereferences the value, so a null
-        /// identifier would throw.
+        /// the order of assignments after it matters. A null identifier, from a failed read, is
+        /// ignored and the previous one kept.
         /// </summary>
         public ComputerInfo Identificator
         {
             get =>_identificator;
             private set
             {
-                if (_identificator != value)
+                if (value != null && _identificator != value)
                 {
                     _identificator = value;
                     RaisePropertyChanged(nameof(Identificator));
@@ -673,7 +680,7 @@ namespace WelviNia.ClientConfig.Model
                     }
                     else
                     {
-                        AddMessage(mException);
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() => AddMessage(mException)));
                         Status = RegistrationStatus.UpdateError;
                     }
                 }
@@ -825,10 +832,11 @@ namespace WelviNia.ClientConfig.Model
 
                         if (status.Status == "authorized" || status.Registered)
                         {
+                            var mComputerInfo = GetAgentIdentificator();
                             Application.Current.Dispatcher.Invoke(() =>
                             {
                                 DeviceFlowStatusText = Loc.Instance.DeviceCodeAuthorized;
-                                Identificator = GetAgentIdentificator();
+                                Identificator = mComputerInfo;
                                 Status = RegistrationStatus.Registered;
                                 ResetDeviceFlowUI();
                                 AddMessage(new LogMessageModel(
