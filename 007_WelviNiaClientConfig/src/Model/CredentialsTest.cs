@@ -131,7 +131,7 @@ namespace WelviNia.ClientConfig.Model
 
             Status = JobCredentialsTestStatus.Running;
 
-            _testCancellationTokenSource = new CancellationTokenSource();
+            var mTokenSource = _testCancellationTokenSource = new CancellationTokenSource();
 
             Task.Factory
               .StartNew(() =>
@@ -139,25 +139,29 @@ namespace WelviNia.ClientConfig.Model
                   try
                   {
                       var jct = PipeChannels.TestJobCredentials(JobCredentials);
+                      // A result that arrives after CancelTest is dropped.
+                      mTokenSource.Token.ThrowIfCancellationRequested();
                       
                       ErrorMessage = jct.ErrorMessage;
                       
                       ErrorMessage = jct.ErrorMessage;
                       Status = jct.IsSuccess ? JobCredentialsTestStatus.Success : JobCredentialsTestStatus.Failed;
                   }
-                  catch (Exception)
+                  catch (Exception ex)
                   {
-                      // A failure after CancelTest keeps the Cancelled status instead of
-                      // overwriting it with Failed.
-                      if (Status != JobCredentialsTestStatus.Cancelled)
+                      // A cancelled test keeps the Cancelled status, or a newer test's status,
+                      // instead of overwriting it with Failed.
+                      if (!mTokenSource.IsCancellationRequested)
                       {
+                          ErrorMessage = ex.Message;
                           Status = JobCredentialsTestStatus.Failed;
                       }
                   }
                   finally
                   {
-                      _testCancellationTokenSource.Dispose();
-                      _testCancellationTokenSource = null;
+                      mTokenSource.Dispose();
+                      // Clears the field only if a newer test has not replaced it.
+                      Interlocked.CompareExchange(ref _testCancellationTokenSource, null, mTokenSource);
                   }
               })
               .ContinueWith((t) =>
