@@ -88,9 +88,9 @@ namespace WelviNia.ClientConfig
         {
             var dataContext = DataContext as AppDataModel;
             AgentNameTextBox.Text = dataContext.ComputerName;
-            // Focus is asked for before the box is made visible; a collapsed element may not take
-            // focus.
-            AgentNameTextBox.Focus();
+            // Focus is queued through the dispatcher, so it is asked for after the box is made
+            // visible below; a collapsed element may not take focus.
+            Dispatcher.BeginInvoke(new Action(() => AgentNameTextBox.Focus()), DispatcherPriority.Input);
 
             SetAgentEditSettingsVisible(true);
         }
@@ -100,8 +100,9 @@ namespace WelviNia.ClientConfig
             var dataContext = DataContext as AppDataModel;
 
             var info = dataContext.Identificator;
-            // The new name is written into the identifier before the agent call, so it stays there
-            // even if the call fails.
+            // The new name is written into the identifier before the agent call; if the call fails
+            // the old name is put back.
+            var oldName = info.ClientName;
             info.ClientName = AgentNameTextBox.Text;
 
             var oldCursor = Cursor;
@@ -124,6 +125,7 @@ namespace WelviNia.ClientConfig
             }
             catch (Exception x)
             {
+                info.ClientName = oldName;
                 var owner = Window.GetWindow(this);
                 MessageBox.Show(owner, 
                     x.GetFullMessage(), owner.Title,

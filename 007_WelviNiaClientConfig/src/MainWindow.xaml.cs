@@ -124,13 +124,15 @@ namespace WelviNia.ClientConfig
                     {
                         // MessageBox.Show is modal and pumps messages, so queued messages can run
                         // while a box is open. An identical text is then skipped. The field is
-                        // reset after closing so the same text can appear again later.
+                        // restored after closing to the text of the box still open below, or null,
+                        // so the same text can appear again later.
                         if (msgText != _currentErrorMessage)
                         {
+                            var previousMessage = _currentErrorMessage;
                             _currentErrorMessage = msgText;
                             var result = MessageBox.Show(msgText, productName, MessageBoxButton.OK, msgImage);
                             x.OnMessageCloseAction?.Invoke(result);
-                            _currentErrorMessage = null;
+                            _currentErrorMessage = previousMessage;
                         }
                     }), message);
                 }

@@ -51,7 +51,7 @@ namespace WelviNia.ClientConfig
 
                     try
                     {
-                        Process.Start(osi);
+                        Process.Start(osi)?.Dispose();
                         return;
                     }
                     catch (System.Exception)

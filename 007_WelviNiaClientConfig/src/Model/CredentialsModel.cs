@@ -43,7 +43,7 @@ namespace WelviNia.ClientConfig.Model
                 if (_credentialsId != value)
                 {
                     _credentialsId = value;
-                    RaisePropertyChanged("Id");
+                    RaisePropertyChanged("CredentialsId");
                 }
             }
         }

@@ -148,7 +148,7 @@ namespace WelviNia.ClientConfig.Model
             BackgroundWorker worker = sender as BackgroundWorker;
             ServiceModel serviceModel = e.Argument as ServiceModel;
 
-            ServiceController sc = new ServiceController(EnvironmentInfoBase.NtServiceName);
+            using ServiceController sc = new ServiceController(EnvironmentInfoBase.NtServiceName);
 
             // Status changes go through the Dispatcher so PropertyChanged is raised on the UI
             // thread.
