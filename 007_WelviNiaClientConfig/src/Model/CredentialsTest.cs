@@ -159,9 +159,10 @@ namespace WelviNia.ClientConfig.Model
                   }
                   finally
                   {
-                      mTokenSource.Dispose();
-                      // Clears the field only if a newer test has not replaced it.
+                      // Clears the field only if a newer test has not replaced it, then disposes
+                      // this test's own source.
                       Interlocked.CompareExchange(ref _testCancellationTokenSource, null, mTokenSource);
+                      mTokenSource.Dispose();
                   }
               })
               .ContinueWith((t) =>
