@@ -61,8 +61,9 @@ namespace WelviNia.Defs.Job
         /// </summary>
         public static string CreateConnectionString(JobCredentialsInfo connectionInfo, string initialDatabase, bool asynchronousProcessing = true)
         {
-            // A caller that gives no timeout gets 10 seconds, written to its object; a given one stays.
-            connectionInfo.Timeout ??= 10;
+            // A caller that gives no timeout gets the 60-second default, written to its object; a
+            // given one stays.
+            connectionInfo.Timeout ??= 60;
 
             bool usesSqlLogin = connectionInfo.IntegratedSecurity && !string.IsNullOrEmpty(connectionInfo.UserName) && !string.IsNullOrEmpty(connectionInfo.Password);
             var connectionString = new SqlConnectionStringBuilder()
