@@ -62,7 +62,6 @@ namespace WelviNia.Service.Connection
                     // confirm, and a failed send confirms nothing, so the messages come again.
                     if (messages.ClientKey != null && Sender.OnSend(messages.ClientKey, messages.Messages.ToArray()))
                     {
-
                         // Confirm consumed messages to API
                         var ids = messages.Messages
                             .Where(m => m.MessageId.HasValue)
